@@ -472,6 +472,7 @@ namespace Thank
         {
             once = 1,
             always = 2,
+            Mutiple = always,
         }
 
         public delegate void displayDelegate(string message);

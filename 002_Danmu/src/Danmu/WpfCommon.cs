@@ -9,13 +9,13 @@ namespace Danmu
    public class WpfCommon
     {
 
-        public static IniFiles IniFile;
+        public static CalabashIni.IniFile IniFile;
         //初始化
         public static void initIni(string path,string filename)
         {
             if (IniFile == null)
             {
-                IniFile = new IniFiles(Path.Combine(path, filename));
+                IniFile = new CalabashIni.IniFile(Path.Combine(path, filename));
             }
         }
         public static bool SaveIniFromWpf(params Control[] controls)

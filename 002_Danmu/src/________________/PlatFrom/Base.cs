@@ -10,7 +10,7 @@ namespace Platforms
 
         public enum State
         {
-            未开始,连接中,运行中,运行中并且无法发送=4,错误已经停止
+            未开始,连接中,运行中,停止中,运行中并且无法发送=4,错误已经停止,FinishLoop=未开始
         }
         public enum RoleType
         {
