@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
-# Builds the plug-in and everything around it.
+# Builds the plug-in, the example, the stand-ins in stubs/ and the tests.
 set -euo pipefail
 cd "$(dirname "$0")"
-dotnet build -nologo -v q ThanksBLL.csproj
-dotnet build -nologo -v q tests/Tests.csproj
+for project in ThanksBLL.csproj example/PlatformsExample/PlatformsExample.csproj stubs/LiveServer/LiveServer.csproj tests/Tests.csproj; do
+  dotnet build -nologo -v q "$project"
+done

@@ -1,0 +1,184 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Encodings.Web;
+using System.Text.Json;
+
+namespace LiveServer
+{
+    /// <summary>A gift in a site's catalogue: its id, name, price and whether it is free.</summary>
+    public record Gift(string Id, string Name, double Price, bool Free);
+
+    /// <summary>What a viewer does in a room: say, gift, enter, or a new viewer count.</summary>
+    public record Event(string Kind, string User, string Uid, string Text, Gift Gift, int Count, int Combo);
+
+    /// <summary>A live room of one site, and the chat connections that watch it.</summary>
+    public class Room
+    {
+        public string Name;
+        public string Id;
+        public long Viewers;
+        public long Fans;
+        public double GiftTotal;
+        public readonly HashSet<string> Givers = new HashSet<string>();
+        private readonly List<Action<Event>> watchers = new List<Action<Event>>();
+
+        public void AddGift(Event e)
+        {
+            lock (this)
+            {
+                GiftTotal += e.Gift.Price * e.Count;
+                Givers.Add(e.User);
+            }
+        }
+
+        /// <summary>Sends the event to every watcher through its own encoder; a watcher that fails is dropped.</summary>
+        public int Broadcast(Event e)
+        {
+            Action<Event>[] now;
+            lock (watchers)
+            {
+                now = watchers.ToArray();
+            }
+            int sent = 0;
+            foreach (Action<Event> w in now)
+            {
+                try
+                {
+                    w(e);
+                    sent++;
+                }
+                catch (Exception)
+                {
+                    Unwatch(w);
+                }
+            }
+            return sent;
+        }
+
+        public Action<Event> Watch(Action<Event> watcher)
+        {
+            lock (watchers)
+            {
+                watchers.Add(watcher);
+            }
+            return watcher;
+        }
+
+        public void Unwatch(Action<Event> watcher)
+        {
+            lock (watchers)
+            {
+                watchers.Remove(watcher);
+            }
+        }
+    }
+
+    /// <summary>One streaming site: its host names, gift catalogue, rooms, HTTP answers and chat protocol.</summary>
+    public abstract class Site
+    {
+        public const int ControlPort = 8800;
+        public abstract string Name { get; }
+        public abstract string[] Hosts { get; }
+        protected abstract Gift[] Gifts { get; }
+        private readonly List<Room> rooms = new List<Room>();
+
+        public static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+
+        /// <summary>The room with this name or id, made on first use (a room named by digits has that id).</summary>
+        public Room Room(string nameOrId)
+        {
+            lock (rooms)
+            {
+                Room room = rooms.FirstOrDefault(r => r.Name == nameOrId || r.Id == nameOrId);
+                if (room == null)
+                {
+                    string id = nameOrId.All(char.IsDigit) && nameOrId.Length > 0 ? nameOrId : (100000 + rooms.Count).ToString();
+                    room = new Room { Name = nameOrId, Id = id, Fans = 100 + rooms.Count };
+                    rooms.Add(room);
+                }
+                return room;
+            }
+        }
+
+        public Gift FindGift(string idOrName)
+        {
+            return Gifts.FirstOrDefault(g => g.Id == idOrName) ?? Gifts.FirstOrDefault(g => g.Name == idOrName);
+        }
+
+        /// <summary>Answers an HTTP call to one of the site's hosts; false when the path is not the site's.</summary>
+        public abstract Task<bool> Http(HttpContext ctx, string path, IQueryCollection query);
+
+        /// <summary>Starts the site's chat servers.</summary>
+        public virtual void Start()
+        {
+        }
+
+        public static string Json(object o)
+        {
+            return JsonSerializer.Serialize(o, JsonOptions);
+        }
+
+        protected static async Task<bool> Reply(HttpContext ctx, string text)
+        {
+            ctx.Response.ContentType = "text/html; charset=utf-8";
+            await ctx.Response.WriteAsync(text);
+            return true;
+        }
+
+        /// <summary>Accepts TCP connections on 127.0.0.1:port, each served by the handler on its own task.</summary>
+        protected static void Listen(int port, Func<NetworkStream, Task> handler)
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, port);
+            listener.Start();
+            Task.Run(async () =>
+            {
+                while (true)
+                {
+                    TcpClient client = await listener.AcceptTcpClientAsync();
+                    _ = Task.Run(async () =>
+                    {
+                        using (client)
+                        {
+                            try
+                            {
+                                await handler(client.GetStream());
+                            }
+                            catch (Exception)
+                            {
+                            }
+                        }
+                    });
+                }
+            });
+        }
+
+        /// <summary>Reads exactly count bytes; null at the end of the stream.</summary>
+        protected static async Task<byte[]> ReadExactly(Stream stream, int count)
+        {
+            byte[] buffer = new byte[count];
+            int read = 0;
+            while (read < count)
+            {
+                int n = await stream.ReadAsync(buffer, read, count - read);
+                if (n == 0)
+                {
+                    return null;
+                }
+                read += n;
+            }
+            return buffer;
+        }
+
+        /// <summary>Writes a whole frame at once, so that frames from two threads never interleave.</summary>
+        protected static void Write(Stream stream, byte[] frame)
+        {
+            lock (stream)
+            {
+                stream.Write(frame, 0, frame.Length);
+            }
+        }
+
+        protected static byte[] Utf8(string s) => Encoding.UTF8.GetBytes(s);
+    }
+}
