@@ -10,7 +10,7 @@
 using System.Net;
 using LiveServer;
 
-Site[] sites = { new Douyu(), new Panda(), new Zhanqi() };
+Site[] sites = { new Douyu(), new Panda(), new Zhanqi(), new Longzhu(), new YiliaoV(), new Quanming(), new Huomao() };
 
 var builder = WebApplication.CreateSlimBuilder(args);
 builder.Logging.ClearProviders();
@@ -18,6 +18,7 @@ builder.WebHost.ConfigureKestrel(k =>
 {
     k.Listen(IPAddress.Loopback, 80);
     k.Listen(IPAddress.Loopback, Site.ControlPort);
+    k.Listen(IPAddress.Loopback, Longzhu.ChatPort);
 });
 var app = builder.Build();
 app.UseWebSockets();

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Net.WebSockets;
 using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
@@ -180,5 +181,56 @@ namespace LiveServer
         }
 
         protected static byte[] Utf8(string s) => Encoding.UTF8.GetBytes(s);
+
+        /// <summary>Serves a WebSocket client of the room: sends the greeting, then each event through encode
+        /// (null: not sent), and answers each text message from the client through answer (null: no answer).</summary>
+        protected static async Task<bool> ServeWebSocket(HttpContext ctx, Room room, Func<Event, string> encode, Func<string, string> answer, params string[] greeting)
+        {
+            if (!ctx.WebSockets.IsWebSocketRequest)
+            {
+                return false;
+            }
+            using WebSocket socket = await ctx.WebSockets.AcceptWebSocketAsync();
+            void Send(string text)
+            {
+                if (text != null)
+                {
+                    lock (socket)
+                    {
+                        socket.SendAsync(Utf8(text), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
+                    }
+                }
+            }
+            foreach (string text in greeting)
+            {
+                Send(text);
+            }
+            Action<Event> watcher = room.Watch(e => Send(encode(e)));
+            try
+            {
+                byte[] buffer = new byte[8192];
+                while (true)
+                {
+                    WebSocketReceiveResult result = await socket.ReceiveAsync(buffer, CancellationToken.None);
+                    if (result.MessageType == WebSocketMessageType.Close)
+                    {
+                        lock (socket)
+                        {
+                            socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None).Wait();
+                        }
+                        return true;
+                    }
+                    Send(answer(Encoding.UTF8.GetString(buffer, 0, result.Count)));
+                }
+            }
+            catch (Exception)
+            {
+                return true;
+            }
+            finally
+            {
+                room.Unwatch(watcher);
+            }
+        }
     }
 }
