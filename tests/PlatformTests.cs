@@ -12,6 +12,7 @@ public class PlatformTests
     [InlineData("Longzhu", "lztest", "蛋糕", 2, 1)]
     [InlineData("Quanming", "qmtest", "小黄瓜", 2, 3)]
     [InlineData("Huomao", "hmtest", "666", 1, 3)]
+    [InlineData("Bilibili", "5441", "辣条", 2, 0)]
     [InlineData("YiliaoV", "yltest", null, 0, 0)]
     public void AChatLineAGiftAndTheViewerCountArrive(string name, string room, string giftName, int number, int combo)
     {

@@ -10,7 +10,7 @@
 using System.Net;
 using LiveServer;
 
-Site[] sites = { new Douyu(), new Panda(), new Zhanqi(), new Longzhu(), new YiliaoV(), new Quanming(), new Huomao() };
+Site[] sites = { new Douyu(), new Panda(), new Zhanqi(), new Longzhu(), new YiliaoV(), new Quanming(), new Huomao(), new Bilibili() };
 
 var builder = WebApplication.CreateSlimBuilder(args);
 builder.Logging.ClearProviders();
