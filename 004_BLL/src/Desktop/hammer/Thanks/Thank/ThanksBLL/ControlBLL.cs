@@ -182,8 +182,8 @@ namespace ThanksBLL
                 for (int i = 0; i < ThanksBLL.answerListModel.list.Count; i++)
                 {
                     AnswerModel model = ThanksBLL.answerListModel.list[i];
-                    string key = string.Join(",", model.keys);
-                    replay.replays.Add(key, model.answer);
+                    foreach (string key in model.keys)
+                        replay.replays[key.ToLower()] = model.answer;
                 }
             }
             catch (Exception ex)
