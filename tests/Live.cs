@@ -11,13 +11,14 @@ using Xunit;
 /// <summary>Acts as a viewer of a LiveServer room, and runs a platform client against it.</summary>
 static class Live
 {
+    /// <summary>A control call: /site/room/action?query, or /site/action?query without a room.</summary>
     public static string Control(string site, string room, string action, params string[] query)
     {
-        string url = "http://127.0.0.1:8800/" + site + "/" + Uri.EscapeDataString(room) + "/" + action + "?"
+        string url = "http://127.0.0.1:8800/" + site + "/" + (room == null ? "" : Uri.EscapeDataString(room) + "/") + action + "?"
             + string.Join("&", query.Select(q => q.Substring(0, q.IndexOf('=') + 1) + Uri.EscapeDataString(q.Substring(q.IndexOf('=') + 1))));
         using (WebClient client = new WebClient { Encoding = Encoding.UTF8 })
         {
-            return client.DownloadString(url);
+            return client.DownloadString(url.TrimEnd('/', '?'));
         }
     }
 

@@ -1,6 +1,7 @@
 // The Platforms library in short: `PlatformsExample <platform> <room>` makes the platform class (Douyu, Panda,
 // Zhanqi, …), calls its init and start, and prints each chat line, gift and entry and the room's info as they
-// arrive. It stops the platform when its standard input ends.
+// arrive. Each line of its standard input is sent to the room as a chat line of the account signed in through the
+// host's built-in browser (CheckCookie once, then Send). It stops the platform when its input ends.
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -16,8 +17,20 @@ class Program
             platform.room.RoomName, platform.room.OnlineView, platform.room.Fans, platform.getGiftTotalShort(platform.room.GiftTotal));
         platform.init(Console.WriteLine, Console.WriteLine, Print, true, null);
         platform.start();
-        while (Console.ReadLine() != null)
+        string url = platform.PlatFormBaseURL + args[1];
+        bool signedIn = false;
+        string line;
+        while ((line = Console.ReadLine()) != null)
         {
+            if (!signedIn)
+            {
+                signedIn = platform.CheckCookie(url);
+                Console.WriteLine(signedIn ? "已登录: " + platform.SenderName : "未登录");
+            }
+            if (!platform.Send(url, line))
+            {
+                Console.WriteLine("发送失败: " + line);
+            }
         }
         platform.stop();
         Environment.Exit(0);

@@ -6,12 +6,13 @@ namespace LiveServer
     /// Panda: chat.chatinfo, chatroom/getinfo with its chat_addr_list, api_room, the studio's gift list file, and the
     /// chat protocol on 8610: 6-byte header (00 06 00 op, length), login (op 2) and heartbeat (00 06 00 00) in;
     /// messages of type 1 (chat), 206 (bamboo), 306 (gift) and 207 (viewers) out, and the heartbeat's answer.
+    /// Signed-in accounts: ajax_get_myinfo, the Hit/Proc call and ajax_send_group_msg.
     /// </summary>
     public class Panda : Site
     {
         private const int ChatPort = 8610;
         public override string Name => "panda";
-        public override string[] Hosts => new[] { "www.panda.tv", "static.api.m.panda.tv", "api.homer.panda.tv", "gift.giftlist.example" };
+        public override string[] Hosts => new[] { "www.panda.tv", "static.api.m.panda.tv", "api.homer.panda.tv", "gift.giftlist.example", "o.stat.panda.tv" };
         protected override Gift[] Gifts => new[]
         {
             new Gift("bamboo", "竹子", 1, true), new Gift("饭团", "饭团", 2, false), new Gift("烤鱼", "烤鱼", 50, false),
@@ -54,6 +55,29 @@ namespace LiveServer
                         roominfo = new { id = room.Id, name = room.Name, person_num = room.Viewers.ToString(), fans = room.Fans.ToString() },
                     },
                 }));
+            }
+            if (host == "o.stat.panda.tv" && path == "/Hit/Proc")
+            {
+                return await Reply(ctx, "ok");
+            }
+            string user = Account(ctx);
+            object refused = new { errno = 200, errmsg = "user not login", data = "" };
+            if (host == "www.panda.tv" && path == "/ajax_get_myinfo")
+            {
+                return await Reply(ctx, Json(user == null ? refused : new
+                {
+                    errno = 0,
+                    errmsg = "",
+                    data = new { rid = Uid(user), nickName = user, token = ctx.Request.Cookies.First().Value, bamboos = "0", ishost = 0, isbanned = 0, exp = "0" },
+                }));
+            }
+            if (host == "www.panda.tv" && path == "/ajax_send_group_msg")
+            {
+                if (user != null)
+                {
+                    Say(Room(query["roomid"]), user, query["content"]);
+                }
+                return await Reply(ctx, Json(user == null ? refused : new { errno = 0, errmsg = "", data = new { } }));
             }
             return false;
         }

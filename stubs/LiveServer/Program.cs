@@ -7,10 +7,14 @@
 //   GET /{site}/{room}/enter?user=&uid=                the viewer enters the room
 //   GET /{site}/{room}/viewers?n=                      sets the room's viewer count
 // Each answers with the number of chat connections that the event was sent to. Rooms are made on first use.
+//   GET /{site}/login?user=      signs a new account in, and answers with its cookie (for stubs/winapi's cookie file)
+//   GET /check                   the use reports that check.php took, one a line, decoded
+// Sites that take chat from signed-in accounts (Panda, Longzhu, Quanming) know them by that cookie.
 using System.Net;
 using LiveServer;
 
-Site[] sites = { new Douyu(), new Panda(), new Zhanqi(), new Longzhu(), new YiliaoV(), new Quanming(), new Huomao(), new Bilibili() };
+Check check = new Check();
+Site[] sites = { new Douyu(), new Panda(), new Zhanqi(), new Longzhu(), new YiliaoV(), new Quanming(), new Huomao(), new Bilibili(), check };
 
 var builder = WebApplication.CreateSlimBuilder(args);
 builder.Logging.ClearProviders();
@@ -44,16 +48,26 @@ app.Run();
 async Task Control(HttpContext ctx)
 {
     string[] parts = ctx.Request.Path.Value.Trim('/').Split('/');
-    Site site = parts.Length == 3 ? sites.FirstOrDefault(s => s.Name == parts[0]) : null;
-    if (site == null)
+    var q = ctx.Request.Query;
+    Site site = parts.Length >= 2 ? sites.FirstOrDefault(s => s.Name == parts[0]) : null;
+    if (parts.Length == 1)
     {
-        ctx.Response.StatusCode = parts.Length == 1 && parts[0] == "" ? 200 : 404;
+        await ctx.Response.WriteAsync(parts[0] == "check" ? check.List() : "");
         return;
     }
-    var q = ctx.Request.Query;
+    if (site != null && parts.Length == 2 && parts[1] == "login")
+    {
+        await ctx.Response.WriteAsync(site.Login(q["user"].FirstOrDefault() ?? "观众"));
+        return;
+    }
+    if (site == null || parts.Length != 3)
+    {
+        ctx.Response.StatusCode = 404;
+        return;
+    }
     Room room = site.Room(parts[1]);
     string user = q["user"].FirstOrDefault() ?? "观众";
-    string uid = q["uid"].FirstOrDefault() ?? (Math.Abs(user.GetHashCode()) % 1000000).ToString();
+    string uid = q["uid"].FirstOrDefault() ?? Site.Uid(user);
     Event e;
     switch (parts[2])
     {

@@ -8,6 +8,7 @@ namespace LiveServer
     /// with the chat server's address and port encoded as the client decodes them (XOR 172), and the chat server on
     /// 8620: frames of a 4-byte big-endian length and JSON; the client's heart names the room; chat lines, gifts
     /// (type = the gift's id) and entries (type -1) go out as {"chat":{"json":"…"},"os":"3"}.
+    /// Signed-in accounts: the api/v1 user.myInfo POST and barrage/sendBarrage.
     /// </summary>
     public class Quanming : Site
     {
@@ -38,6 +39,22 @@ namespace LiveServer
                     code = 200,
                     data = Gifts.Select(g => new { id = g.Id, name = g.Name, equal_money = g.Price.ToString(), consume_type = g.Free ? "1" : "2" }),
                 }));
+            }
+            if (path == "/api/v1" || path == "/barrage/sendBarrage")
+            {
+                string user = Account(ctx);
+                JsonElement body = JsonDocument.Parse(await new StreamReader(ctx.Request.Body).ReadToEndAsync()).RootElement;
+                if (user == null)
+                {
+                    return await Reply(ctx, Json(new { code = 403, error = new { text = new[] { "未登录" } } }));
+                }
+                if (path == "/api/v1")
+                {
+                    return await Reply(ctx, Json(new { code = 200, data = new { uid = Uid(user), nick = user } }));
+                }
+                JsonElement p = body.GetProperty("p");
+                Say(Room(p.GetProperty("room").ToString()), user, p.GetProperty("text").GetString());
+                return await Reply(ctx, Json(new { code = 200, data = new { } }));
             }
             if (path == "/site/route")
             {

@@ -83,6 +83,7 @@ namespace LiveServer
         public abstract string[] Hosts { get; }
         protected abstract Gift[] Gifts { get; }
         private readonly List<Room> rooms = new List<Room>();
+        private readonly Dictionary<string, string> accounts = new Dictionary<string, string>();
 
         public static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
@@ -101,6 +102,34 @@ namespace LiveServer
                 return room;
             }
         }
+
+        /// <summary>Signs a viewer in, as the site's sign-in page does: a new account, known by the cookie returned.</summary>
+        public string Login(string user)
+        {
+            string token = Guid.NewGuid().ToString("N");
+            lock (accounts)
+            {
+                accounts[token] = user;
+            }
+            return Name + "_token=" + token;
+        }
+
+        /// <summary>The user that the call's cookie signs in, or null.</summary>
+        protected string Account(HttpContext ctx)
+        {
+            lock (accounts)
+            {
+                return ctx.Request.Cookies.Select(c => accounts.GetValueOrDefault(c.Value)).FirstOrDefault(user => user != null);
+            }
+        }
+
+        /// <summary>A chat line that a signed-in user sends through the site: every chat connection of the room gets it.</summary>
+        protected void Say(Room room, string user, string text)
+        {
+            room.Broadcast(new Event("say", user, Uid(user), text, null, 0, 0));
+        }
+
+        public static string Uid(string user) => (Math.Abs(user.GetHashCode()) % 1000000).ToString();
 
         public Gift FindGift(string idOrName)
         {
