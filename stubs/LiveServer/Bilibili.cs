@@ -42,35 +42,25 @@ namespace LiveServer
 
         private async Task Serve(NetworkStream stream)
         {
-            Room room = null;
-            Action<Event> watcher = null;
-            try
+            using Seat seat = new Seat();
+            while (true)
             {
-                while (true)
+                byte[] header = await ReadExactly(stream, 16);
+                byte[] body = header == null ? null : await ReadExactly(stream, Int(header, 0) - 16);
+                if (body == null)
                 {
-                    byte[] header = await ReadExactly(stream, 16);
-                    byte[] body = header == null ? null : await ReadExactly(stream, Int(header, 0) - 16);
-                    if (body == null)
-                    {
-                        return;
-                    }
-                    int operation = Int(header, 8);
-                    if (operation == 7 && room == null)
-                    {
-                        room = Room(JsonDocument.Parse(body).RootElement.GetProperty("roomid").ToString());
-                        Room watched = room;
-                        watcher = room.Watch(e => Send(stream, Encode(e, watched)));
-                        Write(stream, Packet(8, Utf8("{\"code\":0}")).Concat(Online(room)).ToArray());
-                    }
-                    else if (operation == 2 && room != null)
-                    {
-                        Write(stream, Online(room));
-                    }
+                    return;
                 }
-            }
-            finally
-            {
-                room?.Unwatch(watcher);
+                int operation = Int(header, 8);
+                if (operation == 7)
+                {
+                    seat.Take(Room(JsonDocument.Parse(body).RootElement.GetProperty("roomid").ToString()), (e, room) => Send(stream, Encode(e, room)));
+                    Write(stream, Packet(8, Utf8("{\"code\":0}")).Concat(Online(seat.Room)).ToArray());
+                }
+                else if (operation == 2 && seat.Room != null)
+                {
+                    Write(stream, Online(seat.Room));
+                }
             }
         }
 

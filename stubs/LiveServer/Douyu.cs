@@ -72,48 +72,39 @@ namespace LiveServer
 
         private async Task Serve(NetworkStream stream)
         {
-            Room room = null, watched = null;
-            Action<Event> watcher = null;
-            try
+            Room room = null;
+            using Seat seat = new Seat();
+            while (true)
             {
-                while (true)
+                byte[] length = await ReadExactly(stream, 4);
+                if (length == null)
                 {
-                    byte[] length = await ReadExactly(stream, 4);
-                    if (length == null)
-                    {
-                        return;
-                    }
-                    byte[] packet = await ReadExactly(stream, BitConverter.ToInt32(length, 0));
-                    if (packet == null)
-                    {
-                        return;
-                    }
-                    Dictionary<string, string> message = Decode(Encoding.UTF8.GetString(packet, 8, packet.Length - 8).TrimEnd('\0'));
-                    string type = message.GetValueOrDefault("type", "");
-                    if (type == "loginreq")
-                    {
-                        room = Room(message.GetValueOrDefault("roomid", ""));
-                        Write(stream, Frame("type@=loginres/userid@=0/roomgroup@=0/pg@=0/sessionid@=0/username@=/nickname@=/live_stat@=1/"));
-                    }
-                    else if (type == "joingroup" && watched == null)
-                    {
-                        watched = room = Room(message.GetValueOrDefault("rid", ""));
-                        string rid = watched.Id;
-                        watcher = watched.Watch(e => Write(stream, Frame(Encode(e, rid))));
-                    }
-                    else if (type == "keeplive")
-                    {
-                        Write(stream, Frame("type@=keeplive/tick@=" + message.GetValueOrDefault("tick", "0") + "/uc@=" + (room?.Viewers ?? 0) + "/"));
-                    }
-                    else if (type == "qrl")
-                    {
-                        Write(stream, Frame("type@=qrl/rid@=" + room?.Id + "/fans_count@=" + room?.Fans + "/fl@=0/weight@=" + (long)((room?.GiftTotal ?? 0) * 100) + "/exp@=0/"));
-                    }
+                    return;
                 }
-            }
-            finally
-            {
-                watched?.Unwatch(watcher);
+                byte[] packet = await ReadExactly(stream, BitConverter.ToInt32(length, 0));
+                if (packet == null)
+                {
+                    return;
+                }
+                Dictionary<string, string> message = Decode(Encoding.UTF8.GetString(packet, 8, packet.Length - 8).TrimEnd('\0'));
+                string type = message.GetValueOrDefault("type", "");
+                if (type == "loginreq")
+                {
+                    room = Room(message.GetValueOrDefault("roomid", ""));
+                    Write(stream, Frame("type@=loginres/userid@=0/roomgroup@=0/pg@=0/sessionid@=0/username@=/nickname@=/live_stat@=1/"));
+                }
+                else if (type == "joingroup")
+                {
+                    seat.Take(room = Room(message.GetValueOrDefault("rid", "")), (e, watched) => Write(stream, Frame(Encode(e, watched.Id))));
+                }
+                else if (type == "keeplive")
+                {
+                    Write(stream, Frame("type@=keeplive/tick@=" + message.GetValueOrDefault("tick", "0") + "/uc@=" + (room?.Viewers ?? 0) + "/"));
+                }
+                else if (type == "qrl")
+                {
+                    Write(stream, Frame("type@=qrl/rid@=" + room?.Id + "/fans_count@=" + room?.Fans + "/fl@=0/weight@=" + (long)((room?.GiftTotal ?? 0) * 100) + "/exp@=0/"));
+                }
             }
         }
 

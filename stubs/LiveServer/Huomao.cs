@@ -50,48 +50,38 @@ namespace LiveServer
 
         private async Task Serve(NetworkStream stream, bool gate)
         {
-            Room room = null;
-            Action<Event> watcher = null;
-            try
+            using Seat seat = new Seat();
+            while (true)
             {
-                while (true)
+                byte[] header = await ReadExactly(stream, 4);
+                byte[] body = header == null ? null : await ReadExactly(stream, (header[1] << 16) + (header[2] << 8) + header[3]);
+                if (body == null)
                 {
-                    byte[] header = await ReadExactly(stream, 4);
-                    byte[] body = header == null ? null : await ReadExactly(stream, (header[1] << 16) + (header[2] << 8) + header[3]);
-                    if (body == null)
-                    {
-                        return;
-                    }
-                    switch (header[0])
-                    {
-                        case 1:
-                            Package(stream, 1, Utf8(Json(new { code = 200, sys = new { heartbeat = 30 } })));
-                            break;
-                        case 2:
-                        case 3:
-                            if (!gate)
-                            {
-                                Package(stream, 3, new byte[0]);
-                            }
-                            break;
-                        case 4:
-                            string request = Encoding.UTF8.GetString(body, 3 + body[2], body.Length - 3 - body[2]);
-                            System.Text.Json.JsonElement json = System.Text.Json.JsonDocument.Parse(request).RootElement;
-                            string answer = gate ? Json(new { code = 0, host = "127.0.0.1", port = ConnectorPort }) : Json(new { code = 0 });
-                            if (!gate && room == null)
-                            {
-                                room = Room(json.GetProperty("channelId").GetString());
-                                Room watched = room;
-                                watcher = room.Watch(e => Push(stream, Encode(e, watched)));
-                            }
-                            Message(stream, 4, body[1], answer);
-                            break;
-                    }
+                    return;
                 }
-            }
-            finally
-            {
-                room?.Unwatch(watcher);
+                switch (header[0])
+                {
+                    case 1:
+                        Package(stream, 1, Utf8(Json(new { code = 200, sys = new { heartbeat = 30 } })));
+                        break;
+                    case 2:
+                    case 3:
+                        if (!gate)
+                        {
+                            Package(stream, 3, new byte[0]);
+                        }
+                        break;
+                    case 4:
+                        string request = Encoding.UTF8.GetString(body, 3 + body[2], body.Length - 3 - body[2]);
+                        System.Text.Json.JsonElement json = System.Text.Json.JsonDocument.Parse(request).RootElement;
+                        string answer = gate ? Json(new { code = 0, host = "127.0.0.1", port = ConnectorPort }) : Json(new { code = 0 });
+                        if (!gate)
+                        {
+                            seat.Take(Room(json.GetProperty("channelId").GetString()), (e, room) => Push(stream, Encode(e, room)));
+                        }
+                        Message(stream, 4, body[1], answer);
+                        break;
+                }
             }
         }
 

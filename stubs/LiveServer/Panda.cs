@@ -91,39 +91,29 @@ namespace LiveServer
 
         private async Task Serve(NetworkStream stream)
         {
-            Room room = null;
-            Action<Event> watcher = null;
-            try
+            using Seat seat = new Seat();
+            while (true)
             {
-                while (true)
+                byte[] header = await ReadExactly(stream, 4);
+                if (header == null)
                 {
-                    byte[] header = await ReadExactly(stream, 4);
-                    if (header == null)
-                    {
-                        return;
-                    }
-                    if (header[3] == 0)
-                    {
-                        Write(stream, new byte[] { 0, 6, 0, 1 });
-                    }
-                    else if (header[3] == 2)
-                    {
-                        byte[] length = await ReadExactly(stream, 2);
-                        string login = Encoding.ASCII.GetString(await ReadExactly(stream, length[0] * 256 + length[1]));
-                        string user = login.Split('\n')[0];
-                        if (room == null && user.Contains('@'))
-                        {
-                            room = Room(user.Substring(user.IndexOf('@') + 1));
-                            Room watched = room;
-                            watcher = room.Watch(e => Send(stream, Encode(e, watched)));
-                        }
-                        Write(stream, new byte[] { 0, 6, 0, 6, 0, 0 });
-                    }
+                    return;
                 }
-            }
-            finally
-            {
-                room?.Unwatch(watcher);
+                if (header[3] == 0)
+                {
+                    Write(stream, new byte[] { 0, 6, 0, 1 });
+                }
+                else if (header[3] == 2)
+                {
+                    byte[] length = await ReadExactly(stream, 2);
+                    string login = Encoding.ASCII.GetString(await ReadExactly(stream, length[0] * 256 + length[1]));
+                    string user = login.Split('\n')[0];
+                    if (user.Contains('@'))
+                    {
+                        seat.Take(Room(user.Substring(user.IndexOf('@') + 1)), (e, room) => Send(stream, Encode(e, room)));
+                    }
+                    Write(stream, new byte[] { 0, 6, 0, 6, 0, 0 });
+                }
             }
         }
 

@@ -81,29 +81,16 @@ namespace LiveServer
 
         private async Task Serve(NetworkStream stream)
         {
-            Room room = null;
-            Action<Event> watcher = null;
-            try
+            using Seat seat = new Seat();
+            while (true)
             {
-                while (true)
+                byte[] length = await ReadExactly(stream, 4);
+                byte[] body = length == null ? null : await ReadExactly(stream, length[2] * 256 + length[3]);
+                if (body == null)
                 {
-                    byte[] length = await ReadExactly(stream, 4);
-                    byte[] body = length == null ? null : await ReadExactly(stream, length[2] * 256 + length[3]);
-                    if (body == null)
-                    {
-                        return;
-                    }
-                    if (room == null)
-                    {
-                        room = Room(JsonDocument.Parse(body).RootElement.GetProperty("rid").GetString());
-                        Room watched = room;
-                        watcher = room.Watch(e => Send(stream, Encode(e, watched)));
-                    }
+                    return;
                 }
-            }
-            finally
-            {
-                room?.Unwatch(watcher);
+                seat.Take(Room(JsonDocument.Parse(body).RootElement.GetProperty("rid").GetString()), (e, room) => Send(stream, Encode(e, room)));
             }
         }
 

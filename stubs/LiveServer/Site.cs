@@ -75,6 +75,28 @@ namespace LiveServer
         }
     }
 
+    /// <summary>A chat connection's place in one room: taken once, given up when the connection ends.</summary>
+    public sealed class Seat : IDisposable
+    {
+        public Room Room { get; private set; }
+        private Action<Event> watcher;
+
+        /// <summary>Takes a place in the room, unless the connection has one already; send encodes and writes each event.</summary>
+        public void Take(Room room, Action<Event, Room> send)
+        {
+            if (Room == null)
+            {
+                Room = room;
+                watcher = room.Watch(e => send(e, room));
+            }
+        }
+
+        public void Dispose()
+        {
+            Room?.Unwatch(watcher);
+        }
+    }
+
     /// <summary>One streaming site: its host names, gift catalogue, rooms, HTTP answers and chat protocol.</summary>
     public abstract class Site
     {
@@ -234,7 +256,8 @@ namespace LiveServer
             {
                 Send(text);
             }
-            Action<Event> watcher = room.Watch(e => Send(encode(e)));
+            using Seat seat = new Seat();
+            seat.Take(room, (e, watched) => Send(encode(e)));
             try
             {
                 byte[] buffer = new byte[8192];
@@ -255,10 +278,6 @@ namespace LiveServer
             catch (Exception)
             {
                 return true;
-            }
-            finally
-            {
-                room.Unwatch(watcher);
             }
         }
     }

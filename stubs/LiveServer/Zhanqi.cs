@@ -53,46 +53,33 @@ namespace LiveServer
 
         private async Task Serve(NetworkStream stream)
         {
-            Room room = null;
-            Action<Event> watcher = null;
-            try
+            using Seat seat = new Seat();
+            while (true)
             {
-                while (true)
+                byte[] header = await ReadExactly(stream, 12);
+                byte[] body = header == null ? null : await ReadExactly(stream, BitConverter.ToInt32(header, 6));
+                if (body == null)
                 {
-                    byte[] header = await ReadExactly(stream, 12);
-                    byte[] body = header == null ? null : await ReadExactly(stream, BitConverter.ToInt32(header, 6));
-                    if (body == null)
-                    {
-                        return;
-                    }
-                    if (body.Length == 0)
-                    {
-                        continue;
-                    }
-                    JsonElement message = JsonDocument.Parse(body).RootElement;
-                    switch (message.GetProperty("cmdid").GetString())
-                    {
-                        case "svrisokreq":
-                            Send(stream, Json(new { cmdid = "svrisokack", ok = 1 }));
-                            break;
-                        case "getdefaultuc":
-                            Send(stream, Json(new { cmdid = "getuc", count = Room(message.GetProperty("roomid").ToString()).Viewers }));
-                            break;
-                        case "loginreq":
-                            if (room == null)
-                            {
-                                room = Room(message.GetProperty("roomid").ToString());
-                                Room watched = room;
-                                watcher = room.Watch(e => Send(stream, Encode(e, watched)));
-                            }
-                            Send(stream, Json(new { cmdid = "loginresp", code = 0 }));
-                            break;
-                    }
+                    return;
                 }
-            }
-            finally
-            {
-                room?.Unwatch(watcher);
+                if (body.Length == 0)
+                {
+                    continue;
+                }
+                JsonElement message = JsonDocument.Parse(body).RootElement;
+                switch (message.GetProperty("cmdid").GetString())
+                {
+                    case "svrisokreq":
+                        Send(stream, Json(new { cmdid = "svrisokack", ok = 1 }));
+                        break;
+                    case "getdefaultuc":
+                        Send(stream, Json(new { cmdid = "getuc", count = Room(message.GetProperty("roomid").ToString()).Viewers }));
+                        break;
+                    case "loginreq":
+                        seat.Take(Room(message.GetProperty("roomid").ToString()), (e, room) => Send(stream, Encode(e, room)));
+                        Send(stream, Json(new { cmdid = "loginresp", code = 0 }));
+                        break;
+                }
             }
         }
 
