@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using Platforms;
 using Xunit;
 
@@ -35,5 +38,77 @@ public class PlatformTests
         Assert.Equal(giftName, gift.gift.nickname);
         Assert.Equal(number, gift.giftNumber);
         Assert.Equal(combo, gift.combo);
+    }
+
+    [Theory]
+    [InlineData("Douyu", "restart1")]
+    [InlineData("Panda", "10301")]
+    [InlineData("Bilibili", "5442")]
+    [InlineData("YiliaoV", "ylrestart")]
+    public void AStoppedClientStartsAgain(string name, string room)
+    {
+        string site = name.ToLower();
+        Base platform = (Base)Activator.CreateInstance(typeof(Base).Assembly.GetType("Platforms." + name), room);
+        Live.Run(platform, site, room, got => got.OfType<DanmuItem>().Any());
+        Live.Until(() => Live.Control(site, room, "say", "user=小明", "text=还在吗") == "0", "the stopped client's connection to end");
+        Assert.Contains(Live.Run(platform, site, room, got => got.OfType<DanmuItem>().Any()).OfType<DanmuItem>(), d => d.content == "你好 plugin");
+    }
+
+    [Theory]
+    [InlineData("Douyu", "close1")]
+    [InlineData("Huomao", "hmclose")]
+    public void AClientConnectsAgainWhenTheChatServerEndsTheConnection(string name, string room)
+    {
+        string site = name.ToLower();
+        Base platform = (Base)Activator.CreateInstance(typeof(Base).Assembly.GetType("Platforms." + name), room);
+        Live.Run(platform, site, room, got => got.OfType<DanmuItem>().Any(d => d.content == "又见面了"),
+            () => Live.Control(site, room, "close"),
+            () =>
+            {
+                Live.Until(() => Live.Control(site, room, "say", "user=小明", "text=又见面了") != "0", "the new connection");
+                return "";
+            });
+    }
+
+    [Fact]
+    public void YiliaoVAfterAHeartbeatTimeoutConnectsAgainOnOneSocket()
+    {
+        YiliaoV platform = new YiliaoV("ylheart");
+        typeof(YiliaoV).GetField("heartOverSecond", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(platform, -1);
+        List<string> reports = new List<string>();
+        platform.init(r => { lock (reports) { reports.Add(r); } }, _ => { }, q => { lock (q) { q.Clear(); } }, true, null);
+        platform.start();
+        try
+        {
+            Live.Until(() => { lock (reports) { return reports.Count(r => r == "连接成功") >= 2; } }, "the second connection");
+            Thread.Sleep(1000);
+            Assert.Equal("1", Live.Control("yiliaov", "ylheart", "say", "user=小明", "text=你好"));
+        }
+        finally
+        {
+            platform.stop();
+        }
+    }
+
+    [Fact]
+    public void PandaReadsTheMessagesAfterOneOfAnUnhandledType()
+    {
+        Panda platform = new Panda("10300");
+        List<Platforms.Danmu> items = new List<Platforms.Danmu>();
+        platform.init(_ => { }, _ => { }, q => { lock (q) { items.AddRange(q); q.Clear(); } }, false, null);
+        string from = "\"from\":{\"__plat\":\"pc_web\",\"identity\":\"30\",\"level\":\"5\",\"nickName\":\"小明\",\"rid\":\"1\"}";
+        string buffer = "      {\"type\":\"311\",\"data\":{" + from + ",\"content\":\"x\"}}"
+            + "      {\"type\":\"1\",\"data\":{" + from + ",\"content\":\"你好\"}}";
+        typeof(Panda).GetMethod("analyseDanmu", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(platform, new object[] { buffer });
+        Assert.Equal(new[] { "你好" }, items.OfType<DanmuItem>().Select(d => d.content));
+    }
+
+    [Theory]
+    [InlineData("Zhanqi", "http://www.zhanqi.tv/zq1", "zq1")]
+    [InlineData("YiliaoV", "http://www.yxvzb.com/course/detail?id=ab-12", "ab-12")]
+    public void ARoomUrlGivesTheRoomName(string name, string url, string room)
+    {
+        Base platform = (Base)Activator.CreateInstance(typeof(Base).Assembly.GetType("Platforms." + name), url);
+        Assert.Equal(room, platform.room.RoomName);
     }
 }

@@ -13,10 +13,10 @@ using Xunit;
 public class PluginTests
 {
     /// <summary>The 31 fields of Set:, for the window handle and room given.</summary>
-    private static string Set(int hwnd, string room)
+    private static string Set(int hwnd, string room, int toolbox = 0)
     {
         return "Set:" + hwnd + "{|}宋体{|}-1{|}20{|}100{|}-16777216{|}0{|}0{|}0{|}0{|}0{|}0{|}0{|}100{|}-16777216{|}1{|}" + room
-            + "{|}感谢$sender$赠送的$num$个$gift$ $combo${|}暂无礼物{|}10{|}10{|}0{|}0{|}0{|}{|}1{|}5{|}1{|}1{|}3{|}5";
+            + "{|}感谢$sender$赠送的$num$个$gift$ $combo${|}暂无礼物{|}10{|}10{|}0{|}" + toolbox + "{|}0{|}{|}1{|}5{|}1{|}1{|}3{|}5";
     }
 
     [Fact]
@@ -148,5 +148,26 @@ public class PluginTests
         Assert.Contains("55 101: show_second|15", host);
         Assert.Contains("55 101: gift_limit_mode|0", host);
         File.Delete(log);
+    }
+
+    [Fact]
+    public void EachWindowKeepsItsOwnEntryAndTheToolboxShowsAgainAfterAStop()
+    {
+        global::ThanksBLL.ThanksBLL.Command("init:61");
+        global::ThanksBLL.ThanksBLL.Command("init:62");
+        Assert.Equal(0, global::ThanksBLL.ThanksBLL.Command(Set(61, "toolboxtest", 1)));
+        Assert.Equal(0, global::ThanksBLL.ThanksBLL.Command(Set(62, "toolboxtest", 1)));
+        Assert.Equal(new[] { 61, 62 }, global::ThanksBLL.ThanksBLL.blls.Select(f => f.hwnd).Where(h => h == 61 || h == 62));
+
+        Dismissing(() =>
+        {
+            global::ThanksBLL.ThanksBLL.Command("start:61");
+            global::ThanksBLL.ThanksBLL.Command("stop:61");
+            global::ThanksBLL.ThanksBLL.Command("start:61");
+        });
+        ToolboxForm toolbox = global::ThanksBLL.ThanksBLL.toolBoxForm;
+        Assert.False(toolbox.IsDisposed);
+        Assert.True(toolbox.Visible);
+        global::ThanksBLL.ThanksBLL.Command("stop:61");
     }
 }

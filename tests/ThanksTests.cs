@@ -38,6 +38,16 @@ public class ThanksTests
     }
 
     [Fact]
+    public void TheFormatGivenToTheConstructorThanksTheQueuedGifts()
+    {
+        platform.cd = -1;
+        Thanks thanks = new Thanks(platform, " $sender$送了$gift$ ", false, s => shown.Add(s));
+        thanks.dowork(Gift("小明", "flower", 1, 0));
+        platform.check();
+        Assert.Equal(new[] { "小明送了鲜花" }, shown);
+    }
+
+    [Fact]
     public void ComboCountsTheLargestComboSeen()
     {
         Thanks thanks = MakeThanks(false, Thanks.ThankType.once);

@@ -388,6 +388,7 @@ namespace Platforms
         public override bool start()
         {
             base.start();
+            isStop = false;
             report(Common.TEXT("开始连接..."));
             Thread t = new Thread(main);
             t.Start();
@@ -729,6 +730,11 @@ namespace Platforms
                     return;
                 }
                 int length = danmuStream.EndRead(ar);
+                if (length == 0)
+                {
+                    restartNow = true;
+                    return;
+                }
 
                 string s = GetString(bufferForDanmu, length);
                 analyseDanmu(s, false);

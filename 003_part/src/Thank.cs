@@ -108,6 +108,8 @@ namespace Thank
         public Thanks(Base platform, string formatString, bool notThankFree, Thanks.displayDelegate show)
         {
             this.platform = platform;
+            this.platform.check += new Base.checkThanksDelegate(checkit);
+            this.SetFormat(formatString);
             this.show = show;
             this.notThankFree = notThankFree;
             this.giftHistory.Clear();

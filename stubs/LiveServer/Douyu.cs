@@ -95,7 +95,7 @@ namespace LiveServer
                 }
                 else if (type == "joingroup")
                 {
-                    seat.Take(room = Room(message.GetValueOrDefault("rid", "")), (e, watched) => Write(stream, Frame(Encode(e, watched.Id))));
+                    seat.Take(room = Room(message.GetValueOrDefault("rid", "")), (e, watched) => Write(stream, Frame(Encode(e, watched.Id))), stream);
                 }
                 else if (type == "keeplive")
                 {

@@ -77,7 +77,7 @@ namespace LiveServer
                         string answer = gate ? Json(new { code = 0, host = "127.0.0.1", port = ConnectorPort }) : Json(new { code = 0 });
                         if (!gate)
                         {
-                            seat.Take(Room(json.GetProperty("channelId").GetString()), (e, room) => Push(stream, Encode(e, room)));
+                            seat.Take(Room(json.GetProperty("channelId").GetString()), (e, room) => Push(stream, Encode(e, room)), stream);
                         }
                         Message(stream, 4, body[1], answer);
                         break;

@@ -6,6 +6,7 @@
 //   GET /{site}/{room}/gift?user=&uid=&gift=&count=&combo=   a gift (by its id or name), added to the room's totals
 //   GET /{site}/{room}/enter?user=&uid=                the viewer enters the room
 //   GET /{site}/{room}/viewers?n=                      sets the room's viewer count
+//   GET /{site}/{room}/close                           the chat server ends the room's connections (douyu, huomao)
 // Each answers with the number of chat connections that the event was sent to. Rooms are made on first use.
 //   GET /{site}/login?user=      signs a new account in, and answers with its cookie (for stubs/winapi's cookie file)
 //   GET /check                   the use reports that check.php took, one a line, decoded
@@ -75,7 +76,8 @@ async Task Control(HttpContext ctx)
             e = new Event("say", user, uid, q["text"].FirstOrDefault() ?? "", null, 0, 0);
             break;
         case "enter":
-            e = new Event("enter", user, uid, "", null, 0, 0);
+        case "close":
+            e = new Event(parts[2], user, uid, "", null, 0, 0);
             break;
         case "viewers":
             room.Viewers = long.Parse(q["n"].FirstOrDefault() ?? "0");

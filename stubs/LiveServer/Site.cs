@@ -81,13 +81,24 @@ namespace LiveServer
         public Room Room { get; private set; }
         private Action<Event> watcher;
 
-        /// <summary>Takes a place in the room, unless the connection has one already; send encodes and writes each event.</summary>
-        public void Take(Room room, Action<Event, Room> send)
+        /// <summary>Takes a place in the room, unless the connection has one already; send encodes and writes each event,
+        /// and a close event ends the connection given.</summary>
+        public void Take(Room room, Action<Event, Room> send, IDisposable connection = null)
         {
             if (Room == null)
             {
                 Room = room;
-                watcher = room.Watch(e => send(e, room));
+                watcher = room.Watch(e =>
+                {
+                    if (e.Kind == "close" && connection != null)
+                    {
+                        connection.Dispose();
+                    }
+                    else
+                    {
+                        send(e, room);
+                    }
+                });
             }
         }
 

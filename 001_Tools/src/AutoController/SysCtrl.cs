@@ -42,9 +42,9 @@ namespace GalriVia
             string absoluteLocation = System.Reflection.Assembly.GetExecutingAssembly().Location;//获取应用程序及文件名      
             absoluteLocation.Substring(0, absoluteLocation.LastIndexOf(Encrypt.TEXT("\\")));//获取绝对路径  
             absoluteLocation.Substring(absoluteLocation.LastIndexOf(Encrypt.TEXT("\\"))).Replace(Encrypt.TEXT("\\"), ""); //获取文件名称
-            RunCmd(Encrypt.TEXT("taskkill /im ") + pathItem[pathItem.Length - 1] + Encrypt.TEXT(" /f"));
+            Process.Start(path);
+            RunCmd(Encrypt.TEXT("taskkill /pid ") + Process.GetCurrentProcess().Id + Encrypt.TEXT(" /f"));
             //关闭原进程
-            Process.Start(System.Reflection.Assembly.GetExecutingAssembly().Location);
         }
 
         /// <summary>

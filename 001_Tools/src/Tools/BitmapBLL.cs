@@ -44,6 +44,8 @@ namespace GalriVia
         public static extern IntPtr SelectObject(IntPtr hdc, IntPtr hgdiobj);//SelectObject
         [DllImport("gdi32.dll")]
         public static extern int DeleteDC(IntPtr hdc);//删除DC
+        [DllImport("gdi32.dll")]
+        public static extern bool DeleteObject(IntPtr hObject);//删除GDI对象
         [DllImport("user32.dll")]
         public static extern bool PrintWindow(IntPtr hwnd, IntPtr hdcBlt, uint nFlags);//PrintWindow
         [DllImport("user32.dll", EntryPoint = "GetWindowDC", SetLastError = true)]
@@ -87,11 +89,13 @@ namespace GalriVia
             int ih = Convert.ToInt32(height);
             Bitmap b = new Bitmap(iw, ih, System.Drawing.Imaging.PixelFormat.Format16bppArgb1555);
 
-            using (Graphics g = Graphics.FromImage(GetSmall(b, 10)))
+            using (Graphics g = Graphics.FromImage(b))
             {
-                g.CopyFromScreen(ix, iy, ix, iy, new System.Drawing.Size(iw, ih), System.Drawing.CopyPixelOperation.SourceCopy);
+                g.CopyFromScreen(ix, iy, 0, 0, new System.Drawing.Size(iw, ih), System.Drawing.CopyPixelOperation.SourceCopy);
             }
-            return b;
+            Bitmap small = GetSmall(b, 10);
+            b.Dispose();
+            return small;
         }
 
         /// <summary>
@@ -164,7 +168,7 @@ namespace GalriVia
             {
                 g.CopyFromScreen(rect.left, rect.top, 0, 0, new System.Drawing.Size(width, height), System.Drawing.CopyPixelOperation.SourceCopy);
             }
-            img.Save("d:\\11111.bmp");
+            img.Save(Path.Combine(Path.GetTempPath(), "11111.bmp"));
             return img;
         }
 
@@ -176,14 +180,16 @@ namespace GalriVia
         public static Bitmap GetWindow(IntPtr hWnd)
         {
             IntPtr hscrdc = GetWindowDC(hWnd);
-            System.Windows.Forms.Control ctl = System.Windows.Forms.Control.FromHandle(hWnd);
-            IntPtr hbitmap = CreateCompatibleBitmap(hscrdc, ctl.Width, ctl.Height);
+            User32.Rect rect = new User32.Rect();
+            User32.GetWindowRect(hWnd, ref rect);
+            IntPtr hbitmap = CreateCompatibleBitmap(hscrdc, rect.right - rect.left, rect.bottom - rect.top);
             IntPtr hmemdc = CreateCompatibleDC(hscrdc);
             SelectObject(hmemdc, hbitmap);
             PrintWindow(hWnd, hmemdc, 0);
             Bitmap bmp = System.Drawing.Image.FromHbitmap(hbitmap);
-            DeleteDC(hscrdc);//删除用过的对象
+            ReleaseDC(new HandleRef(null, hWnd), new HandleRef(null, hscrdc));//释放窗口DC
             DeleteDC(hmemdc);//删除用过的对象
+            DeleteObject(hbitmap);//删除用过的对象
             return bmp;
         }
         private class User32

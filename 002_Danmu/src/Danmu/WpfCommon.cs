@@ -54,7 +54,7 @@ namespace Danmu
                 {
                     string section = "D";
                     string data = new TextRange(((RichTextBox)control).Document.ContentStart, ((RichTextBox)control).Document.ContentEnd).Text;
-                    data = data.Replace(Environment.NewLine, Common.TEXT("\n")).Replace(Common.TEXT("\n"), Environment.NewLine).Replace(Environment.NewLine, Common.TEXT(""));  //\r\n
+                    data = data.Replace(Environment.NewLine, Common.TEXT("\n")).Replace(Common.TEXT("\n"), Environment.NewLine).Replace(Environment.NewLine, Common.TEXT("[*换行*]"));  //\r\n
                     IniFile.WriteString(section, control.Name.ToLower().Replace("richtextbox", ""), data);
                 }
                 if (control is RadioButton)

@@ -66,7 +66,7 @@ namespace Platforms {
             loginToken = this.token;
         }
         public override string PlatFormBaseURL { get { return TEXT("http://www.yxvzb.com/"); } }
-        protected override string urlCheck { get { return TEXT(@"yxvzb.com/course/detail?id=([a-zA-Z0-9]\-+)?"); } }
+        protected override string urlCheck { get { return TEXT(@"yxvzb.com/course/detail\?id=([a-zA-Z0-9\-]+)?"); } }
         
         public override string getGiftTotalShort(object obj)
         {
@@ -109,6 +109,7 @@ namespace Platforms {
         {
            
             base.start();
+            isStop = false;
             Thread th = new Thread(main);
             th.Start();
             return true;
@@ -208,6 +209,9 @@ namespace Platforms {
                     
                     
                     string wsUrl = "ws://danmu.yxvzb.com/ws?channel=" + room.RoomName;
+                    disconnectSocket();
+                    isConnecting = false;
+                    lastSendHeart = 0;
                     ws = new WebSocket(wsUrl);
                     ws.OnMessage += ws_OnMessage;
                     ws.Connect();

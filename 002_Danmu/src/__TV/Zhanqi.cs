@@ -49,7 +49,7 @@ namespace Platforms
         {
             get
             {
-                return "zhanqi.com/([a-zA-Z0-9]+)?";
+                return "zhanqi.tv/([a-zA-Z0-9]+)?";
             }
         }
 

@@ -322,6 +322,11 @@ namespace Platforms
                 try
                 {
                     nCount = stream.EndRead(ar);
+                    if (nCount == 0)
+                    {
+                        restartNow = true;
+                        return;
+                    }
                     byte[] buffer1 = new byte[buffer.Length];
                     lock (buffer)
                     {

@@ -129,6 +129,7 @@ namespace ThanksBLL
             }
             if (!found)
             {
+                form = new BLLForm();
                 SetForm.hwnd = value;
                 form.hwnd = value;
                 form.platform = platform;

@@ -91,6 +91,7 @@ namespace Platforms
         public override bool start()
         {
             base.start();
+            isStop = false;
             Thread thd = new Thread(new ThreadStart(main));
             thd.Start();
             return true;

@@ -140,6 +140,7 @@ namespace Platforms {
         public override bool start()
         {
             base.start();
+            isStop = false;
             Thread objThread = new Thread(main);
             objThread.Start();
             return true;
@@ -220,7 +221,9 @@ namespace Platforms {
                     case "306":
                         tail = TEXT("}}}");
                         break;
-                    default: return false;
+                    default:
+                        int nextIndex = str.IndexOf(header);
+                        return nextIndex >= 0 && analyseDanmu(str.Substring(nextIndex));
                 }
 
                 int tailIndex = str.IndexOf(tail);
