@@ -8,6 +8,12 @@ using Xunit;
 
 public class PlatformTests
 {
+    /// <summary>The platform client of that name, for the room given.</summary>
+    private static Base Client(string name, string room)
+    {
+        return (Base)Activator.CreateInstance(typeof(Base).Assembly.GetType("Platforms." + name), room);
+    }
+
     [Theory]
     [InlineData("Douyu", "606", "火箭", 1, 3)]
     [InlineData("Panda", "10300", "烤鱼", 2, 3)]
@@ -21,7 +27,7 @@ public class PlatformTests
     {
         string site = name.ToLower();
         Live.Control(site, room, "viewers", "n=4321");
-        Base platform = (Base)Activator.CreateInstance(typeof(Base).Assembly.GetType("Platforms." + name), room);
+        Base platform = Client(name, room);
         var items = Live.Run(platform, site, room,
             got => got.OfType<DanmuItem>().Any() && (giftName == null || got.OfType<GiftItem>().Any()) && platform.room.OnlineView == 4321,
             () => giftName == null ? "" : Live.Control(site, room, "gift", "user=小红", "gift=" + giftName, "count=2", "combo=3"));
@@ -48,7 +54,7 @@ public class PlatformTests
     public void AStoppedClientStartsAgain(string name, string room)
     {
         string site = name.ToLower();
-        Base platform = (Base)Activator.CreateInstance(typeof(Base).Assembly.GetType("Platforms." + name), room);
+        Base platform = Client(name, room);
         Live.Run(platform, site, room, got => got.OfType<DanmuItem>().Any());
         Live.Until(() => Live.Control(site, room, "say", "user=小明", "text=还在吗") == "0", "the stopped client's connection to end");
         Assert.Contains(Live.Run(platform, site, room, got => got.OfType<DanmuItem>().Any()).OfType<DanmuItem>(), d => d.content == "你好 plugin");
@@ -60,7 +66,7 @@ public class PlatformTests
     public void AClientConnectsAgainWhenTheChatServerEndsTheConnection(string name, string room)
     {
         string site = name.ToLower();
-        Base platform = (Base)Activator.CreateInstance(typeof(Base).Assembly.GetType("Platforms." + name), room);
+        Base platform = Client(name, room);
         Live.Run(platform, site, room, got => got.OfType<DanmuItem>().Any(d => d.content == "又见面了"),
             () => Live.Control(site, room, "close"),
             () =>
@@ -108,7 +114,7 @@ public class PlatformTests
     [InlineData("YiliaoV", "http://www.yxvzb.com/course/detail?id=ab-12", "ab-12")]
     public void ARoomUrlGivesTheRoomName(string name, string url, string room)
     {
-        Base platform = (Base)Activator.CreateInstance(typeof(Base).Assembly.GetType("Platforms." + name), url);
+        Base platform = Client(name, url);
         Assert.Equal(room, platform.room.RoomName);
     }
 }
