@@ -362,13 +362,13 @@ namespace Platforms {
                 {
 
 
-                    string infoUtl = string.Format(TEXT(@"http://www.panda.tv/api_room?roomid={0}&pub_key=&_={1}"),
+                    string infoUrl = string.Format(TEXT(@"http://www.panda.tv/api_room?roomid={0}&pub_key=&_={1}"),
                      room.RoomName, nowTime);
 
-                    string heartret = Common.HttpGetConnectToServer(infoUtl);
+                    string ret = Common.HttpGetConnectToServer(infoUrl);
 
                     JObject obj = null;
-                    obj = (JObject)JsonConvert.DeserializeObject(heartret);
+                    obj = (JObject)JsonConvert.DeserializeObject(ret);
                     string bamboo = obj[TEXT("data")][TEXT("hostinfo")][TEXT("bamboos")].ToString();
                     double.TryParse(bamboo, out room.GiftTotal);
 
@@ -415,9 +415,9 @@ namespace Platforms {
                         bool getRoomSuccess = false;
                         try
                         {
-                            string infoUtl = string.Format(TEXT(@"http://static.api.m.panda.tv/index.php?method=chat.chatinfo&roomid={0}&rid=0&__plat=barragetool&__version=1.0.4.1029"),
+                            string infoUrl = string.Format(TEXT(@"http://static.api.m.panda.tv/index.php?method=chat.chatinfo&roomid={0}&rid=0&__plat=barragetool&__version=1.0.4.1029"),
                                  room.RoomName);
-                            string ret = Common.HttpGetConnectToServer(infoUtl);
+                            string ret = Common.HttpGetConnectToServer(infoUrl);
                             JObject obj = null;
                             JObject infoObj = null;
 
@@ -428,18 +428,18 @@ namespace Platforms {
                             sign = infoObj[TEXT("sign")].ToString();
 
 
-                            infoUtl = string.Format(TEXT(@"http://api.homer.panda.tv/chatroom/getinfo?rid={0}&roomid={1}&retry=0&sign={2}&ts={3}&__plat=barragetool&__version=1.0.4.1029"),
+                            infoUrl = string.Format(TEXT(@"http://api.homer.panda.tv/chatroom/getinfo?rid={0}&roomid={1}&retry=0&sign={2}&ts={3}&__plat=barragetool&__version=1.0.4.1029"),
                                roomid, room.RoomName,sign,ts);
-                            ret = Common.HttpGetConnectToServerForPanda(infoUtl);
+                            ret = Common.HttpGetConnectToServerForPanda(infoUrl);
                             
                             obj = (JObject)JsonConvert.DeserializeObject(ret);
                             infoObj = (JObject)obj[TEXT("data")];
 
 
                             JArray chatAddrArray = (JArray)obj[TEXT("data")][TEXT("chat_addr_list")];
-                            string[] ipndport = chatAddrArray[0].ToString().Split(':');
-                            host = ipndport[0];
-                            port = ipndport[1];
+                            string[] ipAndPort = chatAddrArray[0].ToString().Split(':');
+                            host = ipAndPort[0];
+                            port = ipAndPort[1];
                             roomid = infoObj[TEXT("rid")].ToString();
                             appid = infoObj[TEXT("appid")].ToString();
                             sign = infoObj[TEXT("sign")].ToString();
@@ -447,8 +447,6 @@ namespace Platforms {
 
 
                             getRoomSuccess = true;
-
-                            getRoomSuccess = true;        
                         }
                         catch (Exception)
                         {
@@ -478,7 +476,7 @@ namespace Platforms {
                             refreshRoomInfo();
 
                             tc = new System.Net.Sockets.TcpClient(host, int.Parse(port));
-                            EndPoint localEP = tc.Client.RemoteEndPoint;
+                            EndPoint remoteEP = tc.Client.RemoteEndPoint;
                             stream = tc.GetStream();
                           
                             if (stream != null)
@@ -493,18 +491,17 @@ namespace Platforms {
                             }
 
 
-                            byte[] tmp = new byte[6];
+                            byte[] header = new byte[6];
 
-                            tmp[1] = 6;
-                            tmp[3] = 2;
-                            byte[] header = tmp;
-                            string tens = String.Format(TEXT("u:{0}@{1}\nk:1\nt:30\nts:{2}\nsign:{3}\nauthtype:3"),
+                            header[1] = 6;
+                            header[3] = 2;
+                            string authString = String.Format(TEXT("u:{0}@{1}\nk:1\nt:30\nts:{2}\nsign:{3}\nauthtype:3"),
                                  roomid,appid, ts,sign);
-                            byte[] tensBytes = Encoding.ASCII.GetBytes(tens);
-                            byte[] requestPack = new byte[header.Length + tensBytes.Length];
-                            header[5] = (byte)tens.Length;
+                            byte[] authBytes = Encoding.ASCII.GetBytes(authString);
+                            byte[] requestPack = new byte[header.Length + authBytes.Length];
+                            header[5] = (byte)authString.Length;
                             header.CopyTo(requestPack, 0);
-                            tensBytes.CopyTo(requestPack, header.Length);
+                            authBytes.CopyTo(requestPack, header.Length);
                             stream.Write(requestPack, 0, requestPack.Length);
 
                             readSize = stream.Read(readBuffer, 0, readBuffer.Length);
@@ -545,9 +542,8 @@ namespace Platforms {
                                 }
                                 try
                                 {
-                                    byte[] tmpHeart = new byte[4];
-                                    tmpHeart[1] = 6;
-                                    byte[] heartBytes = tmpHeart;
+                                    byte[] heartBytes = new byte[4];
+                                    heartBytes[1] = 6;
                                     stream.Write(heartBytes, 0, heartBytes.Length);
 
 
@@ -618,20 +614,20 @@ namespace Platforms {
 
             try
             {
-                string infoUtl = string.Format(TEXT(@"http://www.panda.tv/api_room?roomid={0}&pub_key=&_={1}"),
+                string infoUrl = string.Format(TEXT(@"http://www.panda.tv/api_room?roomid={0}&pub_key=&_={1}"),
                     room.RoomName, Common.GetTimeStamp2());
 
-                string ret = Common.HttpGetConnectToServer(infoUtl);
+                string ret = Common.HttpGetConnectToServer(infoUrl);
                 if (string.IsNullOrEmpty(ret)) return false;
                 JObject obj = null;
                 obj = (JObject)JsonConvert.DeserializeObject(ret);
                 hostid = obj[TEXT("data")][TEXT("hostinfo")][TEXT("rid")].ToString();
 
 
-                infoUtl = string.Format(TEXT(@"http://www.panda.tv/ajax_get_myinfo?option=bamboos%2Cishost%2Cisbanned%2Cexp&roomid={0}&_={1}"),
+                infoUrl = string.Format(TEXT(@"http://www.panda.tv/ajax_get_myinfo?option=bamboos%2Cishost%2Cisbanned%2Cexp&roomid={0}&_={1}"),
                     room.RoomName, Common.GetTimeStamp2());
 
-                ret = Common.HttpGetConnectToServer(infoUtl, cookie);
+                ret = Common.HttpGetConnectToServer(infoUrl, cookie);
                 if (string.IsNullOrEmpty(ret)) return false;
                 obj = (JObject)JsonConvert.DeserializeObject(ret);
                 token = obj[TEXT("data")][TEXT("token")].ToString();
@@ -656,15 +652,12 @@ namespace Platforms {
                     message = message.Substring(0, SendMaxLength);
                 }
                 string cookie = Common.GetCookies(url);
-                string tokenSend = token;
 
                 string roomidSend = room.RoomName;
 
                 if (url == TEXT("http://www.panda.tv/96885")) roomidSend = TEXT("96885");
 
-                string hostidSend = hostid;
-                long t = Common.GetTimeStamp2();
-                string tTime = t.ToString();
+                string tTime = Common.GetTimeStamp2().ToString();
 
 
                 string pvUrl = String.Format("http://o.stat.panda.tv/Hit/Proc?prj=pandatv&__plat=pc_web&uri=http://www.panda.tv/{0}/&btime={1}&uid={2}&sec=60&loc=pc_web|www.panda.tv/{0}", roomidSend, tTime, userid);
@@ -677,30 +670,30 @@ namespace Platforms {
 
                 string contentSend = Uri.EscapeDataString(message);
 
-                string infoUtl = string.Format(TEXT(@"http://www.panda.tv/ajax_send_group_msg?token={0}&roomid={1}&type=1&content={2}&hostid={3}&_={4}"),
-                    tokenSend, roomidSend, contentSend, hostidSend, tTime);
+                string sendUrl = string.Format(TEXT(@"http://www.panda.tv/ajax_send_group_msg?token={0}&roomid={1}&type=1&content={2}&hostid={3}&_={4}"),
+                    token, roomidSend, contentSend, hostid, tTime);
 
-                string heartret = Common.HttpGetConnectToServerForPanda(infoUtl, cookie, url);
+                string sendRet = Common.HttpGetConnectToServerForPanda(sendUrl, cookie, url);
 
-                if (heartret.IndexOf("\"errno\":0") == -1)
+                if (sendRet.IndexOf("\"errno\":0") == -1)
                 {
-                    Log(heartret);
-                    if (heartret.IndexOf(TEXT("不符合")) >= 0)
+                    Log(sendRet);
+                    if (sendRet.IndexOf(TEXT("不符合")) >= 0)
                     {
                         error(TEXT("发言文字被平台拒绝，可能是包含违规关键词"));
                         return false;
                     }
-                    else if (heartret.IndexOf(TEXT("user not login")) >= 0)
+                    else if (sendRet.IndexOf(TEXT("user not login")) >= 0)
                     {
                         error(TEXT("发言发送失败，答谢账号已经登出，请打开内置浏览器检查。"));
                         return false;
                     }
-                    else if (heartret.IndexOf(TEXT("token")) >= 0)
+                    else if (sendRet.IndexOf(TEXT("token")) >= 0)
                     {
                         error(TEXT("发言发送失败，请手动点击房管发言帐号检查按钮，进行检查和更新"));
                         return false;
                     }
-                    else if (heartret.IndexOf(TEXT("frequently")) >= 0)
+                    else if (sendRet.IndexOf(TEXT("frequently")) >= 0)
                     {
                         error(TEXT("发言发送过快失败..."));
                         return false;

@@ -88,11 +88,11 @@ namespace Platforms
         public override String getGiftTotalShort(object obj)
         {
             String retStr = "";
-            double gradeCount = (double)obj;
-            if (gradeCount >= 10000)
+            double giftTotal = (double)obj;
+            if (giftTotal >= 10000)
             {
                 //保留两位小数
-                String s1 = string.Format(global::Danmu.Common.TEXT("{0:0.00}"), Math.Round(1.0 * gradeCount / (double)10000, 2, MidpointRounding.AwayFromZero));
+                String s1 = string.Format(global::Danmu.Common.TEXT("{0:0.00}"), Math.Round(1.0 * giftTotal / 10000, 2, MidpointRounding.AwayFromZero));
                 if (s1.EndsWith(global::Danmu.Common.TEXT(".00")))
                 {
                     s1 = s1.Replace(global::Danmu.Common.TEXT(".00"), global::Danmu.Common.TEXT(""));
@@ -107,10 +107,10 @@ namespace Platforms
                 }
                 retStr = s1 + global::Danmu.Common.TEXT("万");
             }
-            else if (gradeCount >= 0)
+            else if (giftTotal >= 0)
             {
                 //保留一位小数
-                String s1 = string.Format(global::Danmu.Common.TEXT("{0:0.00}"), Math.Round(1.0 * gradeCount, 1, MidpointRounding.AwayFromZero));
+                String s1 = string.Format(global::Danmu.Common.TEXT("{0:0.00}"), Math.Round(1.0 * giftTotal, 1, MidpointRounding.AwayFromZero));
                 if (s1.EndsWith(global::Danmu.Common.TEXT(".00")))
                 {
                     s1 = s1.Replace(global::Danmu.Common.TEXT(".00"), global::Danmu.Common.TEXT(""));
@@ -407,10 +407,10 @@ namespace Platforms
                 {
                     case "0":
                         //弹幕
-                        DanmuItem denguDanmu = new DanmuItem(oris, username, userid, GetPlatform(os), rType, GetFace(text));
+                        DanmuItem danmu = new DanmuItem(oris, username, userid, GetPlatform(os), rType, GetFace(text));
                         lock (danmus)
                         {
-                            danmus.Enqueue(denguDanmu);
+                            danmus.Enqueue(danmu);
                         }
                         dowork();
                         break;
@@ -485,12 +485,12 @@ namespace Platforms
             {
                 return;
             }
-            long lastTime = global::Danmu.Common.GetTimeStamp();
-            if (lastTime - infoRefreshTime >= refreshTime)
+            long nowTime = global::Danmu.Common.GetTimeStamp();
+            if (nowTime - infoRefreshTime >= refreshTime)
             {
                 try
                 {
-                    String Url = String.Format(global::Danmu.Common.TEXT("http://www.quanmin.tv/json/rooms/{0}/info.json?t={1}"), room.RoomID, lastTime);
+                    String Url = String.Format(global::Danmu.Common.TEXT("http://www.quanmin.tv/json/rooms/{0}/info.json?t={1}"), room.RoomID, nowTime);
                     String content = global::Danmu.Common.HttpGetConnectToServer(Url);
                     JObject jsonObj = (JObject)Newtonsoft.Json.JsonConvert.DeserializeObject(content);
                     String data_weight = jsonObj[global::Danmu.Common.TEXT("weight")].ToString();
@@ -507,7 +507,7 @@ namespace Platforms
                 {
                     Log(e.Message);
                 }
-                infoRefreshTime = lastTime;
+                infoRefreshTime = nowTime;
             }
         }
 
@@ -596,7 +596,7 @@ namespace Platforms
 
 
         //心跳包
-        void myBeathart()
+        void SendBeatheart()
         {
             String heartstr = global::Danmu.Common.TEXT("{\"ver\":1,\"os\":5,\"pid\":10003,\"rid\":\"") + room.RoomID + global::Danmu.Common.TEXT("\",\"timestamp\":338}");
             byte[] dataOri = System.Text.Encoding.ASCII.GetBytes(heartstr);
@@ -613,9 +613,9 @@ namespace Platforms
             uint dummy = 0; //lenth = 4
             byte[] inOptionValues = new byte[System.Runtime.InteropServices.Marshal.SizeOf(dummy) * 3]; // size = lenth * 3 = 12
 
-            BitConverter.GetBytes((uint)(keepaliveTime)).CopyTo(inOptionValues, 0);
-            BitConverter.GetBytes((uint)keepaliveTime).CopyTo(inOptionValues, Marshal.SizeOf(dummy));
-            BitConverter.GetBytes((uint)keepaliveInterval).CopyTo(inOptionValues, Marshal.SizeOf(dummy) * 2);
+            BitConverter.GetBytes(keepaliveTime).CopyTo(inOptionValues, 0);
+            BitConverter.GetBytes(keepaliveTime).CopyTo(inOptionValues, Marshal.SizeOf(dummy));
+            BitConverter.GetBytes(keepaliveInterval).CopyTo(inOptionValues, Marshal.SizeOf(dummy) * 2);
 
             socket.IOControl(IOControlCode.KeepAliveValues, inOptionValues, null);
         }
@@ -697,7 +697,7 @@ namespace Platforms
                     }
                     try
                     {
-                        myBeathart();
+                        SendBeatheart();
                     }
                     catch (Exception e)
                     {
@@ -787,7 +787,7 @@ namespace Platforms
 
             try
             {
-                String hostUrl = String.Format(global::Danmu.Common.TEXT("http://www.quanmin.tv/api/v1?p=5&rid=-1&rcat=-1&uid=-1&refer=profile"));
+                String hostUrl = global::Danmu.Common.TEXT("http://www.quanmin.tv/api/v1?p=5&rid=-1&rcat=-1&uid=-1&refer=profile");
                 String result = global::Danmu.Common.HttpPostForQuanming(hostUrl, global::Danmu.Common.TEXT("{\"m\":\"user.myInfo\",\"p\":{}}"), cookies);
                 if (String.IsNullOrEmpty(result))
                 {
@@ -818,14 +818,9 @@ namespace Platforms
                 
                 String cookies = global::Danmu.Common.GetCookies(url);
 
-                String id = room.RoomID;
-                String toid = id;
-
-
-                String turi = global::Danmu.Common.GetTimeStamp2().ToString();
-                String sendUrl = String.Format(global::Danmu.Common.TEXT("http://www.quanmin.tv/barrage/sendBarrage"));
+                String sendUrl = global::Danmu.Common.TEXT("http://www.quanmin.tv/barrage/sendBarrage");
                 String data = String.Format(global::Danmu.Common.TEXT("{{\"p\":{{\"type\":0,\"room\":{0},\"text\":\"{1}\"}}}}"),
-                    toid, message);
+                    room.RoomID, message);
 
                 String result = global::Danmu.Common.HttpPostForQuanming(sendUrl, data, cookies);
                 if (result.IndexOf("\"code\":200") == -1)

@@ -295,11 +295,11 @@ namespace Platforms
                         if (rid != this.roomId.ToString())
                             break;
                         String action = dyn["data"]["action"].ToString().Trim();
-                        String giftName = dyn["data"]["nickname"].ToString();
+                        String userName = dyn["data"]["nickname"].ToString();
                         String fromId = dyn["data"]["id"].ToString();
                         String giftId = dyn["data"]["name"].ToString();
                         int giftCount = int.Parse(dyn["data"]["count"].ToString());
-                        GiftItem gift = new GiftItem(s, giftName, giftId, giftCount, 0, this.platform);
+                        GiftItem gift = new GiftItem(s, userName, giftId, giftCount, 0, this.platform);
                         if (s.Contains("\"slevel\"") && dyn["data"]["slevel"] != null)
                         {
                             gift.userGrade = dyn["data"]["slevel"].ToString();
@@ -356,11 +356,11 @@ namespace Platforms
                     case "thirdchatmsg":
                         String thirdcontent = dyn["content"].ToString().Trim();
                         String thirduid = "0";
-                        String thirdfromUid = dyn["fromname"].ToString();
+                        String thirdfromName = dyn["fromname"].ToString();
                         String thirdextra = "1";
                         String thirdpermission = "1";
                         RoleType thirdrole = this.GetRole(thirdpermission);
-                        DanmuItem thirddanmu = new DanmuItem(s, thirdfromUid, thirduid, GetPlatform(thirdextra), thirdrole, GetFace(thirdcontent));
+                        DanmuItem thirddanmu = new DanmuItem(s, thirdfromName, thirduid, GetPlatform(thirdextra), thirdrole, GetFace(thirdcontent));
                         lock (this.danmus)
                         {
                             this.danmus.Enqueue(thirddanmu);
@@ -494,10 +494,10 @@ namespace Platforms
                 foreach (JToken token in array)
                 {
                     String id = token["id"].ToString().Trim();
-                    String a2000id = token["name"].ToString().Trim();
+                    String name = token["name"].ToString().Trim();
                     String amount = token["price"].ToString().Trim();
                     String type = token["coinType"].ToString().Trim();
-                    platform.gifts.Add(new PlatformGift(id, a2000id, float.Parse(amount), type == "1"));
+                    platform.gifts.Add(new PlatformGift(id, name, float.Parse(amount), type == "1"));
                 }
             }
             catch (Exception ex)
@@ -664,9 +664,9 @@ namespace Platforms
                         stream.Write(vercmd, 0, vercmd.Length);
 
                         byte[] outbufb = new byte[4096];
-                        int count00 = stream.Read(outbufb, 0, outbufb.Length);
+                        int readCount = stream.Read(outbufb, 0, outbufb.Length);
 
-                        string Str = getData(outbufb, count00);
+                        string Str = getData(outbufb, readCount);
                         {
                             JObject dyn = (JObject)JsonConvert.DeserializeObject(Str);
                             if (dyn == null)
