@@ -206,7 +206,7 @@ namespace Thank
             {
                 GiftItem gift = (GiftItem)item;
 
-                if (notThankFree && ((GiftItem)gift).gift.isFree)
+                if (notThankFree && gift.gift.isFree)
                 {
                     return;
                 }
@@ -221,7 +221,7 @@ namespace Thank
 
                     if (gift.combo > 0)
                     {
-                        if ((this.platform is Huomao) && ((GiftItem)gift).gift.isFree)
+                        if ((this.platform is Huomao) && gift.gift.isFree)
                         {
                             gi.number = gi.number + gift.giftNumber;
                             gi.innerCombo++;
@@ -292,10 +292,10 @@ namespace Thank
                 long nowstamp = Common.GetTimeStamp() - mergeTime;
 
                 //只是输出对应礼物!
-                ArrayList mm = new ArrayList(this.giftHistory.Keys);
-                for (int i = mm.Count - 1; i > -1; i--)
+                ArrayList keys = new ArrayList(this.giftHistory.Keys);
+                for (int i = keys.Count - 1; i > -1; i--)
                 {
-                    giftInfo gi = (giftInfo)this.giftHistory[mm[i]];
+                    giftInfo gi = (giftInfo)this.giftHistory[keys[i]];
 
                     long temp = Common.GetTimeStamp();
                     //检查时间
@@ -303,7 +303,7 @@ namespace Thank
                     {
                         if (gi.time <= nowstamp)
                         {
-                            lock (giftHistory) { this.giftHistory.Remove(mm[i]); }
+                            lock (giftHistory) { this.giftHistory.Remove(keys[i]); }
                             lastThankTime = temp;                                
                             this.show.Invoke(showThanks(gi.gift, gi.number));
                         }
@@ -312,22 +312,21 @@ namespace Thank
             }
             if (this.thankType == Thanks.ThankType.always)
             {                
-                int t = this.showSize;
                 long nowstamp = Common.GetTimeStamp() - mergeTime;
-                if (giftHistory.Keys.Count >= t * 2)
+                if (giftHistory.Keys.Count >= showSize * 2)
                 {
                     nowstamp = Int64.MaxValue;
                 }
                 string temp = "";
 
                 //总数据
-                List<giftInfo> oo = new List<giftInfo>();
+                List<giftInfo> waitingGifts = new List<giftInfo>();
 
 
-                ArrayList mm = new ArrayList(this.giftHistory.Keys);
-                for (int i = mm.Count - 1; i > -1; i--)
+                ArrayList keys = new ArrayList(this.giftHistory.Keys);
+                for (int i = keys.Count - 1; i > -1; i--)
                 {
-                    giftInfo gi = (giftInfo)this.giftHistory[mm[i]];
+                    giftInfo gi = (giftInfo)this.giftHistory[keys[i]];
 
                     long tempstamp = Common.GetTimeStamp();
                     //检查时间
@@ -337,56 +336,56 @@ namespace Thank
                         {
                             if (gi.time <= nowstamp - delayFeeGiftSecond)
                             {
-                                lock (giftHistory) { this.giftHistory.Remove(mm[i]); }
+                                lock (giftHistory) { this.giftHistory.Remove(keys[i]); }
                             }
                             else
                             {
-                                oo.Add(gi);
+                                waitingGifts.Add(gi);
                             }                            
                         }
                         else
                         {                            
                             if (gi.time <= nowstamp)
                             {
-                                lock (giftHistory){ this.giftHistory.Remove(mm[i]);}
+                                lock (giftHistory){ this.giftHistory.Remove(keys[i]);}
                             }
                             else
                             {
-                                oo.Add(gi);
+                                waitingGifts.Add(gi);
                             }
                         }
                     }
                 }
-                giftInfo temp4;
+                giftInfo swap;
                 //non - optim ised bubble - sort
-                for (int i = oo.Count; i > 0; i--)
+                for (int i = waitingGifts.Count; i > 0; i--)
                 {
                     for (int j = 0; j < i - 1; j++)
                     {
-                        if (oo[j].time > oo[j + 1].time)
+                        if (waitingGifts[j].time > waitingGifts[j + 1].time)
                         {
-                            temp4 = oo[j];
-                            oo[j] = oo[j + 1];
-                            oo[j + 1] = temp4;
+                            swap = waitingGifts[j];
+                            waitingGifts[j] = waitingGifts[j + 1];
+                            waitingGifts[j + 1] = swap;
                         }
                     }
                 }
 
-                if (oo.Count > 0)
+                if (waitingGifts.Count > 0)
                 {
                     int i = 0;
-                    if (oo.Count <= t)
+                    if (waitingGifts.Count <= showSize)
                     {
                         i = 0;
                     }
                     else
                     {
-                        i = oo.Count - t;
+                        i = waitingGifts.Count - showSize;
                     }
-                    for (; i < oo.Count; i++)
+                    for (; i < waitingGifts.Count; i++)
                     {
                         if (!string.IsNullOrEmpty(temp)) temp += "\r\n";
-                        temp += showThanks(oo[i].gift, oo[i].number, oo[i].formatString);
+                        temp += showThanks(waitingGifts[i].gift, waitingGifts[i].number, waitingGifts[i].formatString);
                     }
                 }
 
@@ -430,17 +429,15 @@ namespace Thank
 
         public static string getRandomThanksString(string s, string defaultS)
         {
-            string ss = s.Trim();
-
-            string[] sss = ss.Split('\n');
+            string[] lines = s.Trim().Split('\n');
             ArrayList array = new ArrayList();
             string r = "";
 
-            for (int i = 0; i < sss.Length; i++)
+            for (int i = 0; i < lines.Length; i++)
             {
-                if (sss[i] != null && sss[i].Trim().Length > 0)
+                if (lines[i] != null && lines[i].Trim().Length > 0)
                 {
-                    array.Add(sss[i]);
+                    array.Add(lines[i]);
                 }
             }
             if (array.Count >= 1)
