@@ -102,7 +102,6 @@ namespace ThanksBLL
             try
             {
                 string guid = "";
-                var selection = mainListView.SelectedItems;
                 if (mainListView.SelectedItems != null && mainListView.SelectedItems.Count > 0)
                 {
                     guid = mainListView.SelectedItems[0].Tag.ToString();
@@ -205,7 +204,6 @@ namespace ThanksBLL
             try
             {
                 string guid = "";
-                var selection = mainListView.SelectedItems;
                 if (mainListView.SelectedItems != null && mainListView.SelectedItems.Count > 0)
                 {
                     guid = mainListView.SelectedItems[0].Tag.ToString();
@@ -290,9 +288,9 @@ namespace ThanksBLL
                         var encoding = Common.GetFileEncodeType(savePath);
                         System.IO.FileStream fs = new System.IO.FileStream(savePath, System.IO.FileMode.Open);
                         int iLength = (int)fs.Length;
-                        byte[] byteEncrypted = new byte[iLength];
-                        fs.Read(byteEncrypted, 0, byteEncrypted.Length);
-                        backupText = encoding.GetString(byteEncrypted);
+                        byte[] bytes = new byte[iLength];
+                        fs.Read(bytes, 0, bytes.Length);
+                        backupText = encoding.GetString(bytes);
                         fs.Close();
                         if (string.IsNullOrEmpty(backupText))
                         {
@@ -356,7 +354,7 @@ namespace ThanksBLL
             {
                 foreach (AnswerModel item in answerListModel.list)
                 {
-                    if (!string.IsNullOrEmpty(tag) && item.guid.ToString().Trim() == tag.ToString().Trim())
+                    if (!string.IsNullOrEmpty(tag) && item.guid.Trim() == tag.Trim())
                     {
                         continue;
                     }

@@ -11,7 +11,6 @@ namespace ThanksBLL
 
         public AnswerModel(string keyString, string answerString)
         {
-            this.keys = new List<string>();
             this.keys = AnswerModel.generateKeys(keyString);
             this.answer = answerString;
             guid = System.Guid.NewGuid().ToString();

@@ -120,9 +120,7 @@ namespace ThanksBLL
 
                 thanks.SetFormat(ThanksBLL.ThanksString);
                 thanks.thankType = Thank.Thanks.ThankType.Mutiple;
-                int tmp = 0;
-                tmp = ThanksBLL.ShowSecond;
-                thanks.mergeTime = tmp;
+                thanks.mergeTime = ThanksBLL.ShowSecond;
                 thanks.useRandomContent = false;
                 thanks.isMutiThanks = true;
                 thanks.isShowNoThanksString = ThanksBLL.isNoThanks;
@@ -149,9 +147,7 @@ namespace ThanksBLL
 
                 thanks.SetFormat(ThanksBLL.ThanksString);
                 thanks.thankType = Thank.Thanks.ThankType.Mutiple;
-                int tmp = 0;
-                tmp = ThanksBLL.ShowSecond;
-                thanks.mergeTime = tmp;
+                thanks.mergeTime = ThanksBLL.ShowSecond;
                 thanks.useRandomContent = false;
                 thanks.isMutiThanks = true;
                 thanks.isShowNoThanksString = ThanksBLL.isNoThanks;

@@ -10,7 +10,7 @@ namespace ThanksBLL
         public System.Windows.Forms.Button fontButton;
         private System.Windows.Forms.Label label2;
         public System.Windows.Forms.NumericUpDown sizeNumericUpDown;
-        public System.Windows.Forms.CheckBox usUnicoideCheckbox;
+        public System.Windows.Forms.CheckBox isASCIICheckBox;
         private System.Windows.Forms.Label label3;
         public System.Windows.Forms.Panel foreColorPanel;
         private System.Windows.Forms.Label label4;
@@ -90,7 +90,7 @@ namespace ThanksBLL
             this.fontButton = new System.Windows.Forms.Button();
             this.label2 = new System.Windows.Forms.Label();
             this.sizeNumericUpDown = new System.Windows.Forms.NumericUpDown();
-            this.usUnicoideCheckbox = new System.Windows.Forms.CheckBox();
+            this.isASCIICheckBox = new System.Windows.Forms.CheckBox();
             this.label3 = new System.Windows.Forms.Label();
             this.foreColorPanel = new System.Windows.Forms.Panel();
             this.label4 = new System.Windows.Forms.Label();
@@ -184,14 +184,14 @@ namespace ThanksBLL
             this.sizeNumericUpDown.Maximum = new decimal(new int[] { 500, 0, 0, 0 });
             this.sizeNumericUpDown.Value = new decimal(new int[] { 20, 0, 0, 0 });
             // 
-            // usUnicoideCheckbox
+            // isASCIICheckBox
             // 
-            this.usUnicoideCheckbox.AutoSize = true;
-            this.usUnicoideCheckbox.Location = new System.Drawing.Point(340, 13);
-            this.usUnicoideCheckbox.Name = "usUnicoideCheckbox";
-            this.usUnicoideCheckbox.TabIndex = 4;
-            this.usUnicoideCheckbox.Text = "ASCII 文本";
-            this.usUnicoideCheckbox.UseVisualStyleBackColor = true;
+            this.isASCIICheckBox.AutoSize = true;
+            this.isASCIICheckBox.Location = new System.Drawing.Point(340, 13);
+            this.isASCIICheckBox.Name = "isASCIICheckBox";
+            this.isASCIICheckBox.TabIndex = 4;
+            this.isASCIICheckBox.Text = "ASCII 文本";
+            this.isASCIICheckBox.UseVisualStyleBackColor = true;
             // 
             // label3
             // 
@@ -670,7 +670,7 @@ namespace ThanksBLL
             this.Controls.Add(this.label4);
             this.Controls.Add(this.foreColorPanel);
             this.Controls.Add(this.label3);
-            this.Controls.Add(this.usUnicoideCheckbox);
+            this.Controls.Add(this.isASCIICheckBox);
             this.Controls.Add(this.sizeNumericUpDown);
             this.Controls.Add(this.label2);
             this.Controls.Add(this.fontButton);

@@ -133,7 +133,7 @@ namespace ThanksBLL
                 SetForm.hwnd = value;
                 form.hwnd = value;
                 form.platform = platform;
-                form.form.usUnicoideCheckbox.Checked = isASCII;
+                form.form.isASCIICheckBox.Checked = isASCII;
                 blls.Add(form);
             }
         }
@@ -367,7 +367,7 @@ namespace ThanksBLL
                     if (!found)
                         return 10;
                     f.form.ShowIcon = false;
-                    f.form.usUnicoideCheckbox.Checked = isASCII;
+                    f.form.isASCIICheckBox.Checked = isASCII;
                     f.form.refreshOutLineState();
                     if (f.platform == "1")
                     {
