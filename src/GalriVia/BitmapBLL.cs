@@ -70,12 +70,12 @@ namespace GalriVia
 
         public static double ConvertPixelsToDIPixels(double pixels)
         {
-            return (double)(pixels * 96.0 / (double)DPI);
+            return pixels * 96.0 / DPI;
         }
 
         public static double ConvertDIPixelsToPixels(double pixels)
         {
-            return (double)(pixels * (double)DPI / 96.0);
+            return pixels * DPI / 96.0;
         }
 
         /// <summary>
@@ -216,7 +216,7 @@ namespace GalriVia
             try
             {
                 stream = new MemoryStream(Bytes);
-                return new Bitmap((Image)new Bitmap(stream));
+                return new Bitmap(new Bitmap(stream));
             }
             catch (ArgumentNullException ex)
             {

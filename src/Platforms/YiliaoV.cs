@@ -140,12 +140,11 @@ namespace Platforms {
                     {
                         return;
                     }
-                    string content = jo.text.ToString().Trim();
-                    string roomName = room.RoomName;
-                    string nickName = jo.userName.ToString().Trim();
-                    string serverId = jo.userId.ToString().Trim();
+                    string content = jo.text.Trim();
+                    string nickName = jo.userName.Trim();
+                    string userId = jo.userId.Trim();
                     
-                    DanmuItem danmuinfo = new DanmuItem(jo.ToString(), nickName, serverId, GetPlatform(""), GetRole(""), content);
+                    DanmuItem danmuinfo = new DanmuItem(jo.ToString(), nickName, userId, GetPlatform(""), GetRole(""), content);
                     lock (danmus)
                     {
                         danmus.Enqueue(danmuinfo);
@@ -155,8 +154,7 @@ namespace Platforms {
                 {
                     try
                     {
-                        string content = e.Data.Substring(indexOf + 1).ToString().Trim();
-                        string roomName = room.RoomName;
+                        string content = e.Data.Substring(indexOf + 1).Trim();
                         string nickName = "未知";
                         DanmuItem danmuinfo = new DanmuItem(e.Data, nickName, "", GetPlatform(""), GetRole(""), content);
                         lock (danmus)
