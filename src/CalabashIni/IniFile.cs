@@ -39,7 +39,7 @@ namespace CalabashIni
             }
             else
             {
-                int start = lines.FindIndex(l => l.Trim() == "[" + section + "]");
+                int start = lines.FindIndex(l => IsSection(l.Trim(), section));
                 if (start < 0)
                 {
                     lines.Add("[" + section + "]");
@@ -78,7 +78,7 @@ namespace CalabashIni
                 string l = lines[i].Trim();
                 if (l.StartsWith("[") && l.EndsWith("]"))
                 {
-                    inSection = string.Equals(l.Substring(1, l.Length - 2).Trim(), section, StringComparison.OrdinalIgnoreCase);
+                    inSection = IsSection(l, section);
                 }
                 else if (inSection && l.IndexOf('=') > 0 && string.Equals(l.Substring(0, l.IndexOf('=')).Trim(), key, StringComparison.OrdinalIgnoreCase))
                 {
@@ -86,6 +86,14 @@ namespace CalabashIni
                 }
             }
             return -1;
+        }
+
+        /// <summary>
+        /// 去掉空白的一行是否为该节的节头，节名不分大小写
+        /// </summary>
+        private static bool IsSection(string l, string section)
+        {
+            return l.StartsWith("[") && l.EndsWith("]") && string.Equals(l.Substring(1, l.Length - 2).Trim(), section, StringComparison.OrdinalIgnoreCase);
         }
     }
 }

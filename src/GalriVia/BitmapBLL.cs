@@ -163,7 +163,9 @@ namespace GalriVia
             int width = rect.right - rect.left;
             int height = rect.bottom - rect.top;
             Bitmap img = new Bitmap(width, height, System.Drawing.Imaging.PixelFormat.Format16bppArgb1555);
-            img = GetSmall(img, 1);
+            Bitmap small = GetSmall(img, 1);
+            img.Dispose();
+            img = small;
             using (Graphics g = System.Drawing.Graphics.FromImage(img))
             {
                 g.CopyFromScreen(rect.left, rect.top, 0, 0, new System.Drawing.Size(width, height), System.Drawing.CopyPixelOperation.SourceCopy);
@@ -228,7 +230,10 @@ namespace GalriVia
             }
             finally
             {
-                stream.Close();
+                if (stream != null)
+                {
+                    stream.Close();
+                }
             }
         }
 

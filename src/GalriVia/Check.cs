@@ -102,10 +102,10 @@ namespace GalriVia
             {
                 if (platformId != item.platformID || roomname != item.roomName)
                 {
+                    item.platformID = platformId;
+                    item.roomName = roomname;
                     doWork(null, null);
                 }
-                item.platformID = platformId;
-                item.roomName = roomname;
             }
             catch (Exception ex)
             {
@@ -114,9 +114,13 @@ namespace GalriVia
         }
         private void doWork(object source, ElapsedEventArgs e)
         {
-            if (isBusy)
+            lock (item)
             {
-                return;
+                if (isBusy)
+                {
+                    return;
+                }
+                isBusy = true;
             }
             try
             {
@@ -132,7 +136,6 @@ namespace GalriVia
                             File.WriteAllText(debugCount + Encrypt.TEXT(".txt"), DateTime.Now.ToString() + Encrypt.TEXT("\r\n") + data);
                         }
                         data = Encrypt.ToBase64(data);
-                        isBusy = true;
                         Contact.HttpGetConnectToServer(url + Encrypt.TEXT("?a=") + data, Encoding.UTF8);
                     }
                     catch (Exception exw)

@@ -50,6 +50,7 @@ namespace GalriVia
 
         public static string HttpGetConnectToServer(string serverUrl, Encoding encoding)
         {
+            HttpWebResponse WebResponseObject = null;
             try
             {
                 HttpWebRequest WebRequestObject = (HttpWebRequest)HttpWebRequest.Create(serverUrl);
@@ -58,7 +59,7 @@ namespace GalriVia
                 WebRequestObject.Timeout = 15000;
                 WebRequestObject.ServicePoint.Expect100Continue = false;
 
-                HttpWebResponse WebResponseObject = (HttpWebResponse)WebRequestObject.GetResponse();
+                WebResponseObject = (HttpWebResponse)WebRequestObject.GetResponse();
                 Stream ResponseStream = WebResponseObject.GetResponseStream();
 
                 if (WebResponseObject.ContentEncoding.ToLower().Contains("gzip"))
@@ -75,6 +76,10 @@ namespace GalriVia
             }
             catch
             {
+                if (WebResponseObject != null)
+                {
+                    WebResponseObject.Close();
+                }
                 return string.Empty;
             }
         }
@@ -86,6 +91,7 @@ namespace GalriVia
         /// <returns></returns>
         public static byte[] HttpGetConnectToServerByByte(string serverUrl)
         {
+            HttpWebResponse WebResponseObject = null;
             try
             {
                 HttpWebRequest WebRequestObject = (HttpWebRequest)HttpWebRequest.Create(serverUrl);
@@ -94,7 +100,7 @@ namespace GalriVia
                 WebRequestObject.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
                 WebRequestObject.ServicePoint.Expect100Continue = false;
 
-                HttpWebResponse WebResponseObject = (HttpWebResponse)WebRequestObject.GetResponse();
+                WebResponseObject = (HttpWebResponse)WebRequestObject.GetResponse();
                 Stream ResponseStream = WebResponseObject.GetResponseStream();
                 if (WebResponseObject.ContentEncoding.ToLower().Contains("gzip"))
                 {
@@ -119,6 +125,10 @@ namespace GalriVia
             }
             catch
             {
+                if (WebResponseObject != null)
+                {
+                    WebResponseObject.Close();
+                }
                 return null;
             }
         }
@@ -130,6 +140,7 @@ namespace GalriVia
         /// <returns></returns>
         public static string HttpGetConnectToServerForQQ(string url)
         {
+            HttpWebResponse response = null;
             try
             {
                 //创建Httphttpwebrequest对象
@@ -140,7 +151,7 @@ namespace GalriVia
                 request.ServicePoint.Expect100Continue = false;
 
                 //得到响应HttpWebResponse
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                response = (HttpWebResponse)request.GetResponse();
                 Stream ResponseStream = response.GetResponseStream();
 
                 if (response.ContentEncoding.ToLower().Contains("gzip"))
@@ -157,6 +168,10 @@ namespace GalriVia
             }
             catch
             {
+                if (response != null)
+                {
+                    response.Close();
+                }
                 return string.Empty;
             }
         }
@@ -171,7 +186,7 @@ namespace GalriVia
             {
                 browser = pp.Substring(0, pp.ToLower().IndexOf(".exe") + 5);
             }
-            if (System.IO.File.Exists(browser.Substring(1, pp.ToLower().IndexOf(".exe") + 3)))
+            if (System.IO.File.Exists(browser.Trim('"')))
             {
                 System.Diagnostics.Process.Start(url);
             }

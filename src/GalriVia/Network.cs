@@ -37,6 +37,7 @@ namespace GalriVia
             {
                 result = false;
             }
+            pingSender.Dispose();
             return result;
         }
 

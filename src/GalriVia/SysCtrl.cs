@@ -19,7 +19,10 @@ namespace GalriVia
             process.StartInfo.RedirectStandardError = true; //重定向错误输出     
             process.StartInfo.CreateNoWindow = true; //隐藏窗口  
             process.Start();
-            return process.StandardOutput.ReadToEnd();
+            process.BeginErrorReadLine();
+            string output = process.StandardOutput.ReadToEnd();
+            process.Close();
+            return output;
         }
 
         /// <summary>
