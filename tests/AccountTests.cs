@@ -10,6 +10,7 @@ using Platforms;
 using Xunit;
 
 /// <summary>Chat sent as the account signed in through the host's built-in browser, and the use report.</summary>
+[Collection("LiveServer")]
 public class AccountTests
 {
     [Theory]

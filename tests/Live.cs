@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
@@ -20,6 +21,14 @@ static class Live
         {
             return client.DownloadString(url.TrimEnd('/', '?'));
         }
+    }
+
+    /// <summary>The connections to 127.0.0.1:port that this machine's clients hold open (established, or ended by the
+    /// server but not closed), as /proc/net/tcp lists them.</summary>
+    public static int Connections(int port)
+    {
+        return File.ReadAllLines("/proc/net/tcp").Skip(1).Select(l => l.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+            .Count(f => f[2] == "0100007F:" + port.ToString("X4") && (f[3] == "01" || f[3] == "08"));
     }
 
     public static void Until(Func<bool> condition, string what, int seconds = 30)

@@ -6,6 +6,7 @@ using System.Threading;
 using Platforms;
 using Xunit;
 
+[Collection("LiveServer")]
 public class PlatformTests
 {
     /// <summary>The platform client of that name, for the room given.</summary>
@@ -35,6 +36,7 @@ public class PlatformTests
         DanmuItem chat = items.OfType<DanmuItem>().First();
         Assert.Equal("小明", chat.userName);
         Assert.Equal("你好 plugin", chat.content);
+        Assert.Contains(chat.content, chat.ori);
         if (giftName == null)
         {
             return;
@@ -74,6 +76,52 @@ public class PlatformTests
                 Live.Until(() => Live.Control(site, room, "say", "user=小明", "text=又见面了") != "0", "the new connection");
                 return "";
             });
+    }
+
+    [Theory]
+    [InlineData("Zhanqi", "zqone", 15010)]
+    [InlineData("Quanming", "qmone", 8620)]
+    [InlineData("Huomao", "hmone", 8631)]
+    [InlineData("Longzhu", "lzone", 8805)]
+    public void AClientHoldsOneChatConnectionAndClosesItWhenStopped(string name, string room, int port)
+    {
+        string site = name.ToLower();
+        Live.Run(Client(name, room), site, room, got => got.OfType<DanmuItem>().Any(), () =>
+        {
+            Assert.Equal(1, Live.Connections(port));
+            return "";
+        });
+        Live.Until(() => Live.Connections(port) == 0, "the connection to close", 5);
+    }
+
+    [Fact]
+    public void HuomaoReadsAChatLineLongerThanOneRead()
+    {
+        string text = new string('a', 4500) + "你好";
+        Live.Run(new Huomao("hmlong"), "huomao", "hmlong", got => got.OfType<DanmuItem>().Any(d => d.content == text),
+            () => Live.Control("huomao", "hmlong", "say", "user=小明", "text=" + text));
+    }
+
+    [Fact]
+    public void QuanmingAfterThreeMinutesWithoutAMessageConnectsAgainOnOneSocket()
+    {
+        Quanming platform = new Quanming("qmquiet");
+        List<string> reports = new List<string>();
+        platform.init(r => { lock (reports) { reports.Add(r); } }, _ => { }, q => { lock (q) { q.Clear(); } }, true, null);
+        platform.start();
+        try
+        {
+            Live.Until(() => Live.Control("quanming", "qmquiet", "say", "user=小明", "text=你好") != "0", "the chat connection");
+            Thread.Sleep(500);
+            typeof(Quanming).GetField("lastReadTime", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(platform, 1L);
+            Live.Until(() => { lock (reports) { return reports.Count(r => r == "连接成功") >= 2; } }, "the second connection");
+            Thread.Sleep(1000);
+            Assert.Equal(1, Live.Connections(8620));
+        }
+        finally
+        {
+            platform.stop();
+        }
     }
 
     [Fact]

@@ -315,6 +315,10 @@ namespace Platforms
                     }
                     catch (Exception ex)
                     {
+                        if (client != null)
+                        {
+                            client.Close();
+                        }
                         //连接失败休眠5秒后继续连接
                         error("发生连接错误。5秒后重连" + ex.Message);
                         Thread.Sleep(5000);

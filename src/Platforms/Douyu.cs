@@ -1064,10 +1064,8 @@ namespace Platforms
                         {
                             try
                             {
-                                if (requrieSendTcp())
-                                {
-                                    danmuClient.Close();
-                                }
+                                danmuClient.Close();
+                                userClient.Close();
                             }
                             catch (Exception)
                             {

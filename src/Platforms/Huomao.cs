@@ -31,6 +31,7 @@ namespace Platforms
         Hashtable faces = new Hashtable();
 
         byte[] buffer = new byte[4096];
+        List<byte> received = new List<byte>();                            //收到但还没有处理的数据
         #endregion
 
         #region 继承属性
@@ -332,7 +333,10 @@ namespace Platforms
                     {
                         buffer.CopyTo(buffer1, 0);
                     }
-                    string s = getData(buffer1, nCount);
+                    received.AddRange(buffer1.Take(nCount));
+                    int length = completeLength();
+                    string s = getData(received.GetRange(0, length).ToArray(), length);
+                    received.RemoveRange(0, length);
                     analyseDanmu(s);
                 }
                 catch (Exception ex)
@@ -360,6 +364,24 @@ namespace Platforms
                     restartNow = true;
                 }
             }
+        }
+
+        /// <summary>
+        /// 收到的数据中完整的包（1字节类型、3字节长度和内容）的总长度，不完整的包留到下次
+        /// </summary>
+        int completeLength()
+        {
+            int length = 0;
+            while (length + 4 <= received.Count)
+            {
+                int next = length + 4 + (received[length + 1] << 16) + (received[length + 2] << 8) + received[length + 3];
+                if (next > received.Count)
+                {
+                    break;
+                }
+                length = next;
+            }
+            return length;
         }
 
         private bool analyseDanmu(string oris)
@@ -592,6 +614,7 @@ namespace Platforms
                     {
                         error("错误码1220，房间id获得失败。");
                         state = State.错误已经停止;
+                        break;
                     }
                     JObject jo = (JObject)JsonConvert.DeserializeObject(getinfo);
                     room.RoomID = jo["data"].ToString();
@@ -640,6 +663,7 @@ namespace Platforms
                     {
                     }
 
+                    TcpClient gateClient = null;
                     try
                     {
                         JObject j2 = null;
@@ -653,7 +677,7 @@ namespace Platforms
                         infoRefreshTime = 0;
                         refreshRoomInfo();
                         //正式连接开始
-                        TcpClient gateClient = new TcpClient(server, int.Parse(port));
+                        gateClient = new TcpClient(server, int.Parse(port));
                         EndPoint gateEndPoint = gateClient.Client.RemoteEndPoint;
                         NetworkStream stm = gateClient.GetStream();
                         byte[] buf = new byte[1024 * 4];
@@ -667,6 +691,7 @@ namespace Platforms
                             if (first.IndexOf("200") <= 0)
                             {
                                 error("错误码1201，发生连接错误。");
+                                gateClient.Close();
                                 return;//第一次返回200就好
                             }
                         }
@@ -690,6 +715,7 @@ namespace Platforms
                             if (connectionServerGet.IndexOf("code\":0") <= 0)
                             {
                                 error("错误码1201，发生连接错误。");
+                                gateClient.Close();
                                 return;//第二次返回200就好
                             }
                             if (connectionServerGet.IndexOf("{") >= 0)
@@ -719,6 +745,7 @@ namespace Platforms
                             if (first.IndexOf("200") <= 0)
                             {
                                 error("错误码1201，发生连接错误。");
+                                client.Close();
                                 return;//第三次返回200就好
                             }
                         }
@@ -748,10 +775,12 @@ namespace Platforms
                             if (first.IndexOf("code\":0") < 0)
                             {
                                 error("错误码1202，发生连接错误。");
+                                client.Close();
                                 return;//第三次返回200就好
                             }
                         }
 
+                        received.Clear();
                         stream.BeginRead(buffer, 0, buffer.Length, new AsyncCallback(ReciveBack), null);
                         if (stream != null)
                         {
@@ -766,6 +795,14 @@ namespace Platforms
                     }
                     catch (Exception ex)
                     {
+                        if (gateClient != null)
+                        {
+                            gateClient.Close();
+                        }
+                        if (client != null)
+                        {
+                            client.Close();
+                        }
                         //连接失败休眠5秒后继续连接
                         error("错误码1205，发生连接错误。5秒后重连" + ex.Message);
                         Thread.Sleep(5000);
@@ -841,6 +878,10 @@ namespace Platforms
             if (state == State.错误已经停止)
             {
                 disconnect();
+            }
+            if (client != null)
+            {
+                client.Close();
             }
             state = State.未开始;
             return;

@@ -511,6 +511,7 @@ namespace Platforms
                 state = State.错误已经停止;
             }
             if (state == State.错误已经停止) disconnect();
+            disconnectSocket();
             state = State.未开始;
         }
 

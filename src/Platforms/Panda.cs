@@ -54,7 +54,7 @@ namespace Platforms {
                 string tmp = String.Format(TEXT("{0:0.0}"), Math.Round(1.0 * val / 1000, 1, MidpointRounding.AwayFromZero));
                 if (tmp.EndsWith(TEXT(".00"))) tmp = tmp.Replace(TEXT(".00"), TEXT(""));
                 else if (tmp.EndsWith(TEXT(".0"))) tmp = tmp.Replace(TEXT(".0"), TEXT(""));
-                str = tmp +TEXT("mm");
+                str = tmp +TEXT("k");
             }
             else
             {
@@ -517,6 +517,10 @@ namespace Platforms {
                         }
                         catch (Exception ex)
                         {
+                            if (tc != null)
+                            {
+                                tc.Close();
+                            }
                             error(TEXT("发生错误:") + ex.Message + TEXT("。请重试，如需帮助可加群求助,5秒后自动重连。"));
                             state = State.错误已经停止; 
                             Thread.Sleep(5000); continue;
@@ -584,6 +588,7 @@ namespace Platforms {
                                 Log(loopEx.Message);
                             }
                         }
+                        tc.Close();
                     }
                     catch (Exception ex1)
                     {

@@ -372,7 +372,7 @@ namespace Platforms
 
             if (preI > 0)
             {
-                String content = Encoding.UTF8.GetString(data, preI + 1, i - preI);
+                String content = Encoding.UTF8.GetString(data, preI + 1, i - preI - 1);
 
                 if (content.LastIndexOf(global::Danmu.Common.TEXT("}")) > 0)
                 {
@@ -749,7 +749,7 @@ namespace Platforms
                                 report(global::Danmu.Common.TEXT("3分钟没有消息，自动重连.. (防止直播间掉线等)"));
                                 lastReadTime = 0;
                                 autoRestart = true;
-                                break;
+                                restartNow = true;
                             }
                             checkit();
                             refreshRoomInfo();
@@ -771,6 +771,10 @@ namespace Platforms
             if (state == State.错误已经停止)
             {
                 disconnect();
+            }
+            if (client != null)
+            {
+                client.Close();
             }
 
             state = State.未开始;
@@ -837,6 +841,7 @@ namespace Platforms
                     {
                         global::Danmu.Common.Log(e);
                         error(global::Danmu.Common.TEXT("发言发送失败。"));
+                        return false;
                     }
                 }
             }

@@ -144,7 +144,7 @@ namespace Platforms {
                     string nickName = jo.userName.Trim();
                     string userId = jo.userId.Trim();
                     
-                    DanmuItem danmuinfo = new DanmuItem(jo.ToString(), nickName, userId, GetPlatform(""), GetRole(""), content);
+                    DanmuItem danmuinfo = new DanmuItem(e.Data, nickName, userId, GetPlatform(""), GetRole(""), content);
                     lock (danmus)
                     {
                         danmus.Enqueue(danmuinfo);

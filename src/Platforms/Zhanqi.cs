@@ -632,10 +632,15 @@ namespace Platforms
                             var g = dyn["list"][index]["chatroom_id"].ToString();
                             var c = dyn["list"][index]["id"].ToString();
 
+                            if (client != null)
+                            {
+                                client.Close();
+                            }
                             client = new TcpClient(serverHost, int.Parse(serverPort));
                             IPEndPoint point = (IPEndPoint)client.Client.RemoteEndPoint;
 
                             this.stream = client.GetStream();
+                            client.Close();
                             try
                             {
                                 client = new TcpClient(serverHost, int.Parse(serverPort));
@@ -807,6 +812,10 @@ namespace Platforms
             if (this.state == State.错误已经停止)
             {
                 this.disconnect();
+            }
+            if (client != null)
+            {
+                client.Close();
             }
             this.state = State.未开始;
         }
