@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
+using System.Threading;
 using Platforms;
 using Thank;
 using Xunit;
@@ -35,6 +37,39 @@ public class ThanksTests
         Assert.Equal(new[] { "小明|火箭|12|十二||12" }, shown);
         platform.check();
         Assert.Single(shown);
+    }
+
+    [Fact]
+    public void EveryGiftIsThankedWhileTheCheckRunsOnAnotherThread()
+    {
+        Thanks thanks = MakeThanks(false, Thanks.ThankType.once);
+        thanks.SetFormat("$num$");
+        bool done = false;
+        System.Exception failure = null;
+        Thread gifts = new Thread(() =>
+        {
+            try
+            {
+                for (int i = 0; i < 200000; i++)
+                {
+                    thanks.dowork(Gift("小明", "rocket", 1, 0));
+                }
+            }
+            catch (System.Exception e)
+            {
+                failure = e;
+            }
+            done = true;
+        });
+        gifts.Start();
+        while (!done)
+        {
+            platform.check();
+        }
+        gifts.Join();
+        platform.check();
+        Assert.Null(failure);
+        Assert.Equal(200000, shown.Sum(int.Parse));
     }
 
     [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using Danmu;
@@ -200,6 +201,7 @@ namespace Thank
         }
 
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void dowork(Platforms.Danmu item)
         {
             if (item is GiftItem)
@@ -285,6 +287,7 @@ namespace Thank
 
         private long lastThankTime = 0;
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void checkit()
         {
             if (this.thankType == Thanks.ThankType.once)
