@@ -258,9 +258,10 @@ namespace ThanksBLL
                 if (save.ShowDialog() == DialogResult.OK)
                 {
                     savePath = save.FileName;
-                    System.IO.StreamWriter sw = new System.IO.StreamWriter(savePath);
-                    sw.Write(backupText);
-                    sw.Close();
+                    using (System.IO.StreamWriter sw = new System.IO.StreamWriter(savePath))
+                    {
+                        sw.Write(backupText);
+                    }
                     MessageBox.Show("备份成功");
                 }
             }
@@ -286,12 +287,8 @@ namespace ThanksBLL
                     try
                     {
                         var encoding = Common.GetFileEncodeType(savePath);
-                        System.IO.FileStream fs = new System.IO.FileStream(savePath, System.IO.FileMode.Open);
-                        int iLength = (int)fs.Length;
-                        byte[] bytes = new byte[iLength];
-                        fs.Read(bytes, 0, bytes.Length);
+                        byte[] bytes = System.IO.File.ReadAllBytes(savePath);
                         backupText = encoding.GetString(bytes);
-                        fs.Close();
                         if (string.IsNullOrEmpty(backupText))
                         {
                             return;

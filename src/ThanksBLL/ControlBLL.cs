@@ -116,6 +116,10 @@ namespace ThanksBLL
                         break;
                 }
 
+                if (null != thanks)
+                {
+                    thanks.Dispose();
+                }
                 thanks = new Thank.Thanks(testDanmu, !ThanksBLL.isThankFreeGift, SetText);
 
                 thanks.SetFormat(ThanksBLL.ThanksString);

@@ -574,6 +574,7 @@ namespace ThanksBLL
 
         public static string HttpGetConnectToServerFor(string serverUrl)
         {
+            HttpWebResponse response = null;
             try
             {
                 var request = (HttpWebRequest)WebRequest.Create(serverUrl);
@@ -582,7 +583,7 @@ namespace ThanksBLL
                 request.Timeout = 15000;
                 request.ServicePoint.Expect100Continue = false;
 
-                var response = (HttpWebResponse)request.GetResponse();
+                response = (HttpWebResponse)request.GetResponse();
                 var dataStream = response.GetResponseStream();
                 if (response.ContentEncoding.ToLower().Contains(Common.TEXT("gzip")))
                 {
@@ -596,6 +597,10 @@ namespace ThanksBLL
             }
             catch
             {
+                if (response != null)
+                {
+                    response.Close();
+                }
                 return string.Empty;
             }
         }
